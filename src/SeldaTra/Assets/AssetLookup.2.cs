@@ -1,0 +1,23 @@
+using System.Linq;
+using UnityEngine;
+
+namespace SeldaTra.Assets;
+
+internal static partial class AssetLookup
+{
+    public static T Find<T>(string name) where T : Object => Find(typeof(T), name) as T;
+}
+
+/// <summary>
+/// The game's own assets, found by name through its catalog of asset paths and ids.
+/// </summary>
+internal static class VanillaAssets
+{
+    private static VanillaAssetIndex<AssetID> _index;
+
+    public static Object Find(System.Type type, string name)
+    {
+        _index ??= new VanillaAssetIndex<AssetID>(AssetCatalog.GetAllAssetPathsMappedToAssetID());
+        return _index.Candidates(type, name).Select(AssetCatalog.LoadAsset).FirstOrDefault(type.IsInstanceOfType);
+    }
+}
