@@ -53,6 +53,8 @@ namespace Dragonlands.Dragon
         private const float VoicePitch = 0.8f;
         internal static GameObject RoarSfx { get; private set; }
         internal static GameObject GrowlSfx { get; private set; }
+        internal static GameObject GrowlSfxNetworked { get; private set; }
+        internal static GameObject BiteVoiceSfx { get; private set; }
 
         internal static GameObject Prefab { get; private set; }
 
@@ -320,6 +322,17 @@ namespace Dragonlands.Dragon
             {
                 GrowlSfx = EffectCopy(
                     "sfx_dragon_idle", "M2Dragon_growl_sfx", VoicePitch);
+            }
+            if (BiteVoiceSfx == null)
+            {
+                BiteVoiceSfx = EffectCopy(
+                    "sfx_dragon_alerted", "M2Dragon_bite_sfx", VoicePitch);
+            }
+            // Networked copy (registered), played by the owner only.
+            if (GrowlSfxNetworked == null)
+            {
+                GrowlSfxNetworked = EffectCopy(
+                    "sfx_dragon_idle", "M2Dragon_growl_net_sfx", VoicePitch, true);
             }
             ApplyTameEffects();
             ApplyDeathSound();
@@ -633,21 +646,6 @@ namespace Dragonlands.Dragon
             {
                 Object.Destroy(gameObject);
             }
-        }
-    }
-
-    /// <summary>
-    /// Landing approach: time until touchdown and the sink below ground.
-    /// </summary>
-    internal readonly struct FlareTarget
-    {
-        internal readonly float TouchdownIn;
-        internal readonly float Sink;
-
-        internal FlareTarget(float touchdownIn, float sink)
-        {
-            TouchdownIn = touchdownIn;
-            Sink = sink;
         }
     }
 }

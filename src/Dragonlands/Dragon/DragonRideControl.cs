@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Dragonlands.Dragon;
 
 [DefaultExecutionOrder(10000)]
-internal class DragonRideControl : MonoBehaviour
+internal partial class DragonRideControl : MonoBehaviour
 {
     private static readonly int s_flyingKey = StringExtensionMethods.GetStableHashCode("M2Dragon_Flying");
     private static readonly Dictionary<Character, DragonRideControl> s_byCharacter = new();
@@ -432,47 +432,5 @@ internal sealed class DragonRiderAttack
     {
         float cameraShake = BreathHitCameraShake;
         if (cameraShake > 0f & localRider && GameCamera.instance != null) GameCamera.instance.AddShake(_transform.position, 50f, cameraShake, action: false);
-    }
-}
-
-[DefaultExecutionOrder(-800)]
-internal class DragonRiderSeat : MonoBehaviour
-{
-    private Transform _attach;
-    private ZNetView _nview;
-    private Player _rider;
-
-    internal Player Rider
-    {
-        set
-        {
-            if (value == _rider) return;
-            _rider = value;
-            enabled = value != null;
-        }
-    }
-
-    internal static DragonRiderSeat Create(GameObject dragon, Sadle sadle, ZNetView nview)
-    {
-        if (sadle == null || sadle.m_attachPoint == null || nview == null) return null;
-        DragonRiderSeat seat = dragon.AddComponent<DragonRiderSeat>();
-        seat._attach = sadle.m_attachPoint;
-        seat._nview = nview;
-        seat.enabled = false;
-        return seat;
-    }
-
-    private void LateUpdate()
-    {
-        if (_rider == null || !IsSeated(_rider)) return;
-        _rider.transform.SetPositionAndRotation(_attach.position, _attach.rotation);
-    }
-
-    private bool IsSeated(Player rider)
-    {
-        if (rider == Player.m_localPlayer) return rider.GetAttachPoint() == _attach;
-        ZDO riderZdo = rider.m_nview != null ? rider.m_nview.GetZDO() : null;
-        ZDO dragonZdo = _nview.GetZDO();
-        return riderZdo != null && dragonZdo != null && riderZdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.SyncTransform) == dragonZdo.m_uid && riderZdo.GetString(ZDOVars.s_attachJointHash, "") == _attach.name;
     }
 }
