@@ -288,7 +288,7 @@ public class Humanoid : Character
         if (!attack.Start(this, m_body, m_zanim, weapon)) return false;
         m_previousAttack = m_currentAttack;
         m_currentAttack = attack;
-        m_lastAttackTime = Time.time;
+        m_lastAttackTime = weapon.m_lastAttackTime = Time.time;
         return true;
     }
 
@@ -558,7 +558,7 @@ public class Tameable : MonoBehaviour
     public float m_tamingTime = 1800f;
     public float m_fedDuration = 600f;
     public Sadle m_saddle;
-    public GameObject m_saddleItem;
+    public ItemDrop m_saddleItem;
     public Character m_character;
     public MonsterAI m_monsterAI;
     public EffectList m_petEffect = new EffectList();

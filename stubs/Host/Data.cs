@@ -172,10 +172,17 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
+        public float m_lastAttackTime;
+
+        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow
+            || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Torch;
+
+        public enum ItemType { None = 0, OneHandedWeapon = 3, Bow = 4, Shield = 5, TwoHandedWeapon = 14, Torch = 15, Tool = 19 }
 
         public class SharedData
         {
             public string m_name = "";
+            public ItemType m_itemType = ItemType.OneHandedWeapon;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackInterval = 2f;

@@ -28,6 +28,7 @@ namespace UnityEngine
             isEmitting = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { isPlaying = false; _particles.Clear(); }
         }
+        public bool IsAlive(bool withChildren = true) => isEmitting;
         public void Emit(Particle particle) => _particles.Add(particle);
         public int GetParticles(Particle[] particles, int size)
         {

@@ -8,7 +8,6 @@
  */
 using UnityEngine;
 using UnityEngine.Animations;
-using Dragonlands.Common;
 
 namespace Dragonlands.Dragon;
 
