@@ -15,6 +15,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
+        private Material() { } // a blank material loaded from the placeholder bundle
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {

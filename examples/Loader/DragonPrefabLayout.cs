@@ -1,0 +1,161 @@
+// The art bundle m2dragon is missing (a blank placeholder is embedded). This puts together the
+// layout that the bundle's assets carry: the dragon prefab's components, bones and animator, the
+// saddle item, the reins line and the breath effects. It adds what the bundle holds, nothing more.
+using System.Linq;
+using System.Reflection;
+using Dragonlands.Dragon;
+using UnityEngine;
+using UnityEngine.Animations;
+
+namespace Loader;
+
+public static class DragonPrefabLayout
+{
+    /// <summary>Hooks the placeholder bundle so that each asset gets its layout when loaded.</summary>
+    public static void Install() => AssetBundle.OnAssetCreated = Build;
+
+    public static void Build(Object asset)
+    {
+        if (!(asset is GameObject go)) return;
+        switch (go.name)
+        {
+            case "M2Dragon": Dragon(go); break;
+            case "SaddleM2Dragon": go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_saddle_m2dragon"; break;
+            case "M2Dragon_death_vfx": go.AddComponent<ZNetView>(); break;
+            case "ReinsLine": go.AddComponent<LineRenderer>(); break;
+            case "M2Dragon_breath_vfx_fire":
+                var flames = Child(go.transform, "flames", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
+                Child(go.transform, "light", Vector3.zero).gameObject.AddComponent<Light>().gameObject.AddComponent<LightFlicker>();
+                Set(go.AddComponent<DragonBreathFireVfx>(), "flames", flames);
+                Set(go.GetComponent<DragonBreathFireVfx>(), "groundFire", Child(go.transform, "groundFire", Vector3.zero));
+                break;
+            case "M2Dragon_breath_sfx": go.AddComponent<ZSFX>().gameObject.AddComponent<AudioSource>(); break;
+        }
+    }
+
+    private static void Dragon(GameObject go)
+    {
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        var capsule = go.AddComponent<CapsuleCollider>();
+        capsule.radius = 1.5f;
+        capsule.height = 4f;
+        capsule.center = new Vector3(0f, 2f, 0f);
+        go.AddComponent<ZSyncAnimation>();
+
+        // The visual: animator, level scaling, anim events, head aim and ground IK, with the bones.
+        Transform visual = Child(go.transform, "Visual", Vector3.zero);
+        visual.gameObject.AddComponent<LevelEffects>();
+        Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>();
+        Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>();
+        Transform neck1 = Child(visual, "Neck1", new Vector3(0f, 3f, 2f));
+        Transform neck2 = Child(neck1, "Neck2", new Vector3(0f, 0.3f, 1f));
+        Transform head = Child(neck2, "Head", new Vector3(0f, 0.2f, 1f));
+        Transform mouth = Child(head, "MouthSocket", new Vector3(0f, 0f, 0.8f));
+        Child(visual, "ReinAnchor_Left", new Vector3(-0.3f, 3.2f, 3.5f));
+        Child(visual, "ReinAnchor_Right", new Vector3(0.3f, 3.2f, 3.5f));
+        Child(visual, "ReinGuide_Left", new Vector3(-0.3f, 3f, 1.5f));
+        Child(visual, "ReinGuide_Right", new Vector3(0.3f, 3f, 1.5f));
+
+        var animator = visual.gameObject.AddComponent<Animator>();
+        animator.runtimeAnimatorController = Controller();
+        visual.gameObject.AddComponent<DragonAnimEvents>();
+        Set(visual.GetComponent<DragonAnimEvents>(), "mouthAnchor", mouth);
+        var headAim = visual.gameObject.AddComponent<DragonHeadAim>();
+        Set(headAim, "chainBones", new[] { neck1, neck2, head });
+        Set(headAim, "chainWeights", new[] { 0.3f, 0.3f, 0.4f });
+        Set(headAim, "aimAxis", mouth);
+        Set(headAim, "aimPivot", neck1);
+
+        string[] limbs = { "FrontLeft", "FrontRight", "BackLeft", "BackRight" };
+        var upper = new Transform[4]; var lower = new Transform[4]; var tip = new Transform[4]; var probe = new Transform[4];
+        for (int i = 0; i < 4; i++)
+        {
+            var at = new Vector3(i % 2 == 0 ? -1f : 1f, 2f, i < 2 ? 1.5f : -1.5f);
+            upper[i] = Child(visual, limbs[i] + "Upper", at);
+            lower[i] = Child(upper[i], limbs[i] + "Lower", new Vector3(0f, -1f, 0f));
+            tip[i] = Child(lower[i], limbs[i] + "Foot", new Vector3(0f, -1f, 0f));
+            probe[i] = Child(visual, limbs[i] + "Probe", new Vector3(at.x, 0.5f, at.z));
+        }
+        var ik = visual.gameObject.AddComponent<DragonGroundIK>();
+        Set(ik, "characterRoot", go.transform);
+        Set(ik, "groundMask", (LayerMask)Physics.DefaultRaycastLayers);
+        Set(ik, "limbUpper", upper); Set(ik, "limbLower", lower); Set(ik, "limbTip", tip); Set(ik, "limbProbe", probe);
+        Set(ik, "limbWeightParam", new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" });
+        Set(ik, "limbFootDownMax", new[] { 0.6f, 0.6f, 0.6f, 0.6f });
+        Set(ik, "limbFootOffset", new[] { 0.1f, 0.1f, 0.1f, 0.1f });
+        Set(ik, "limbStepHeight", new[] { 0.4f, 0.4f, 0.4f, 0.4f });
+        Set(ik, "limbStabilizeDistance", new[] { 0.5f, 0.5f, 0.5f, 0.5f });
+        Child(visual, "Body", Vector3.zero).gameObject.AddComponent<DragonVisualSmoothing>();
+
+        var humanoid = go.AddComponent<Humanoid>();
+        humanoid.m_name = "$enemy_m2dragon";
+        humanoid.m_flying = false;
+        humanoid.m_defaultItems = new[]
+        {
+            Weapon(DragonAttackTypes.Bite, 60f), Weapon(DragonAttackTypes.Breath, 30f), Weapon(DragonAttackTypes.FireBurst, 50f)
+        };
+        go.AddComponent<MonsterAI>();
+        var tameable = go.AddComponent<Tameable>();
+        Transform seat = Child(go.transform, "Saddle", new Vector3(0f, 3f, 0f));
+        tameable.m_saddle = seat.gameObject.AddComponent<Sadle>();
+        tameable.m_saddle.m_attachPoint = Child(seat, "AttachPoint", new Vector3(0f, 0.5f, 0f));
+        var run = go.AddComponent<MovementDamage>();
+        run.m_runDamageObject = Child(go.transform, "RunDamage", new Vector3(0f, 1f, 3f)).gameObject;
+        go.AddComponent<DragonRideControl>();
+    }
+
+    // The bundle's controller: the clips with their events, the float curves of the ground IK and
+    // the fire states carrying FireBreathStateBehaviour.
+    private static RuntimeAnimatorController Controller()
+    {
+        AnimationClip Clip(string name, float length, params AnimationEvent[] events) =>
+            new AnimationClip { name = name, length = length, events = events };
+        var flap = Clip("Flap", 2.4f, new AnimationEvent { functionName = "WingFlap", time = 0.4f });
+        var land = Clip("Land", 2f, new AnimationEvent { functionName = "Touchdown", time = 1.2f });
+        var takeoff = Clip("Takeoff", 1.5f, new AnimationEvent { functionName = "TakeoffDone", time = 1.4f });
+        var breath = Clip("Breath", 3f);
+        var burst = Clip("FireBurst", 1.5f);
+        var controller = new RuntimeAnimatorController
+        {
+            animationClips = new[] { Clip("Idle", 2f), Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f) },
+            parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }
+                .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray()
+        };
+        controller.states["Idle"] = (controller.animationClips[0], null, 1f);
+        controller.states["Flap"] = (flap, null, 1f);
+        controller.states["Land"] = (land, null, 1f);
+        controller.states["Takeoff"] = (takeoff, null, 1f);
+        controller.states["attack_breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["attack_fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["attack_bite"] = (controller.animationClips[7], null, 1f);
+        return controller;
+    }
+
+    // A bundled weapon item: its attack plays the animation state of the same name.
+    private static GameObject Weapon(string attack, float damage)
+    {
+        var parking = new GameObject("AssetBundle.Items");
+        parking.SetActive(false);
+        var item = new GameObject("M2Dragon_" + attack);
+        item.transform.SetParent(parking.transform, false);
+        var shared = item.AddComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = attack;
+        shared.m_attack.m_attackAnimation = attack;
+        shared.m_attack.m_damage = damage;
+        shared.m_attack.m_loopingAttack = attack == DragonAttackTypes.Breath;
+        return item;
+    }
+
+    private static Transform Child(Transform parent, string name, Vector3 localPosition)
+    {
+        var child = new GameObject(name).transform;
+        child.SetParent(parent, false);
+        child.localPosition = localPosition;
+        return child;
+    }
+
+    // Serialized private fields of the bundle's components.
+    private static void Set(object component, string field, object value) =>
+        component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(component, value);
+}
