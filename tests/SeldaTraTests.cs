@@ -13,6 +13,20 @@ using Xunit;
 
 namespace Dragonlands.Tests;
 
+/// <summary>The host's asset catalog is complete before any mod looks into it.</summary>
+internal static class HostCatalog
+{
+    public static Material VanillaMaterial;
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Fill()
+    {
+        VanillaMaterial = new Material((Shader)null) { name = "seldatra_vanilla_mat" };
+        AssetCatalog.Add("Assets/mats/seldatra_vanilla_mat.mat", VanillaMaterial);
+        AssetCatalog.Add("Assets/sounds/seldatra_vanilla_mat.wav", new AudioClip { name = "seldatra_vanilla_mat" });
+    }
+}
+
 public class SeldaTraTests
 {
     private static GameObject Prefab(string name, bool networked)
@@ -58,12 +72,10 @@ public class SeldaTraTests
     public void AssetsAreFoundAmongLoadedObjectsAndThroughTheCatalog()
     {
         var loaded = new Material((Shader)null) { name = "seldatra_loaded_mat" };
-        var vanilla = new Material((Shader)null) { name = "seldatra_vanilla_mat" };
-        AssetCatalog.Add("Assets/mats/seldatra_vanilla_mat.mat", vanilla);
-        AssetCatalog.Add("Assets/sounds/seldatra_vanilla_mat.wav", new AudioClip { name = "seldatra_vanilla_mat" });
+        UnityEngine.SceneManagement.SceneManager.LoadScene("seldatra");
 
         Assert.Same(loaded, AssetLookup.Find<Material>("seldatra_loaded_mat"));
-        Assert.Same(vanilla, VanillaAssets.Find(typeof(Material), "seldatra_vanilla_mat"));
+        Assert.Same(HostCatalog.VanillaMaterial, VanillaAssets.Find(typeof(Material), "seldatra_vanilla_mat"));
         Assert.Null(AssetLookup.Find<Material>(""));
         Assert.Null(AssetLookup.Find<Material>("no_such_asset"));
     }

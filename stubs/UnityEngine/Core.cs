@@ -209,11 +209,16 @@ namespace UnityEngine
             foreach (Transform child in transform.Children) child.gameObject.AwakeTree();
         }
 
+        internal bool m_destroying;
+
         internal override void OnDestroyInternal()
         {
-            foreach (Transform child in transform.Children) DestroyImmediate(child.gameObject);
+            if (m_destroying) return;
+            m_destroying = true;
+            Transform own = transform;
+            foreach (Transform child in own.Children) DestroyImmediate(child.gameObject);
             foreach (var c in _components.ToArray().Reverse()) if (c) c.OnDestroyInternal();
-            transform.SetParentRaw(null);
+            own.SetParentRaw(null);
             World.GameObjects.Remove(this);
             m_destroyed = true;
         }
@@ -520,7 +525,11 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        internal override void OnDestroyInternal() => DestroyImmediate(gameObject);
+        internal override void OnDestroyInternal()
+        {
+            if (gameObject.m_destroying) base.OnDestroyInternal();
+            else DestroyImmediate(gameObject);
+        }
     }
 
     public enum Space { World, Self }
