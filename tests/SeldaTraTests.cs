@@ -13,20 +13,6 @@ using Xunit;
 
 namespace Dragonlands.Tests;
 
-/// <summary>The host's asset catalog is complete before any mod looks into it.</summary>
-internal static class HostCatalog
-{
-    public static Material VanillaMaterial;
-
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Fill()
-    {
-        VanillaMaterial = new Material((Shader)null) { name = "seldatra_vanilla_mat" };
-        AssetCatalog.Add("Assets/mats/seldatra_vanilla_mat.mat", VanillaMaterial);
-        AssetCatalog.Add("Assets/sounds/seldatra_vanilla_mat.wav", new AudioClip { name = "seldatra_vanilla_mat" });
-    }
-}
-
 public class SeldaTraTests
 {
     private static GameObject Prefab(string name, bool networked)
