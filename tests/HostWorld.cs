@@ -3,6 +3,7 @@ using BepInEx;
 using Dragonlands;
 using Loader;
 using UnityEngine;
+using Xunit;
 
 namespace Dragonlands.Tests;
 
@@ -45,6 +46,63 @@ internal static class HostWorld
         }
         ZNetScene.instance = s_scene;
         ObjectDB.instance = s_db;
+    }
+
+    /// <summary>Flat terrain at height 0 under the whole test area.</summary>
+    public static void Ground()
+    {
+        if (GameObject.Find("Terrain") != null) return;
+        var terrain = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+        var box = terrain.AddComponent<BoxCollider>();
+        box.size = new Vector3(4000f, 10f, 4000f);
+        box.center = new Vector3(0f, -5f, 0f);
+    }
+
+    /// <summary>A dragon as the host spawns one from the registered prefab, on the ground.</summary>
+    public static Humanoid SpawnDragon(Vector3 at, bool tamed, int level = 1)
+    {
+        Start();
+        Ground();
+        var dragon = Object.Instantiate(Dragonlands.Dragon.DragonCreature.Prefab, at, Quaternion.identity).GetComponent<Humanoid>();
+        foreach (GameObject item in dragon.m_defaultItems)
+            dragon.GetInventory().AddItem(item.GetComponent<ItemDrop>().m_itemData);
+        dragon.SetTamed(tamed);
+        dragon.SetLevel(level);
+        return dragon;
+    }
+
+    /// <summary>The local player, standing at the point.</summary>
+    public static Player LocalPlayer(Vector3 at)
+    {
+        if (Player.m_localPlayer == null)
+        {
+            var go = new GameObject("Player");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<Skills>();
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(go.transform, false);
+            visual.AddComponent<Animator>();
+            foreach (string hand in new[] { "LeftHand", "RightHand" })
+                new GameObject(hand).transform.SetParent(visual.transform, false);
+            go.AddComponent<ZSyncAnimation>();
+            go.AddComponent<Player>();
+        }
+        Player.m_localPlayer.transform.position = at;
+        return Player.m_localPlayer;
+    }
+
+    /// <summary>The local player mounts the dragon's saddle, as its use key does.</summary>
+    public static Player Mount(Character dragon)
+    {
+        Player rider = LocalPlayer(dragon.transform.position + Vector3.up * 3f);
+        Assert.True(dragon.GetComponent<Tameable>().m_saddle.Interact(rider));
+        return rider;
+    }
+
+    public static void Tick(int frames, float dt = 0.02f)
+    {
+        for (int i = 0; i < frames; i++) World.Tick(dt);
     }
 
     private static GameObject Host(Transform parent, string name)

@@ -52,7 +52,7 @@ public class Character : MonoBehaviour
     public Quaternion m_lookYaw = Quaternion.identity;
     public Vector3 m_currentVel;
     public bool m_swimming;
-    private float m_lastGroundTouch;
+    private float m_lastGroundTouch = 1f;
     private bool m_dead;
 
     public virtual void Awake()
@@ -76,7 +76,22 @@ public class Character : MonoBehaviour
     public virtual void FixedUpdate()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        UpdateGroundContact(Time.fixedDeltaTime);
         UpdateMotion(Time.fixedDeltaTime);
+    }
+
+    /// <summary>The host's collision contact, plainly: a character that is not flying and reaches the
+    /// ground under it (another object's collider) stands on it and stops falling.</summary>
+    private void UpdateGroundContact(float dt)
+    {
+        float ground = float.NegativeInfinity;
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up, Vector3.down, 1.2f))
+            if (hit.collider.transform.root != transform.root) ground = Mathf.Max(ground, hit.point.y);
+        bool contact = !m_flying && transform.position.y <= ground + 0.2f;
+        m_lastGroundTouch = contact ? 0f : m_lastGroundTouch + dt;
+        if (!contact) return;
+        transform.position = new Vector3(transform.position.x, Mathf.Max(transform.position.y, ground), transform.position.z);
+        if (m_body != null && m_body.linearVelocity.y < 0f) m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -122,8 +137,6 @@ public class Character : MonoBehaviour
         move.y = 0f;
         m_currentVel = Vector3.Lerp(m_currentVel, move * (m_run ? m_runSpeed : m_speed), Mathf.Clamp01(dt * m_acceleration * 10f));
         if (m_body != null) m_body.linearVelocity = new Vector3(m_currentVel.x, m_body.linearVelocity.y, m_currentVel.z);
-        if (IsOnGround()) m_lastGroundTouch = 0f;
-        else m_lastGroundTouch += dt;
         m_maxAirAltitude = IsOnGround() ? transform.position.y : Mathf.Max(m_maxAirAltitude, transform.position.y);
         UpdateRotation(m_turnSpeed, dt);
     }
