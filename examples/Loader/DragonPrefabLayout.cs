@@ -35,6 +35,7 @@ public static class DragonPrefabLayout
 
     private static void Dragon(GameObject go)
     {
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         var capsule = go.AddComponent<CapsuleCollider>();
@@ -46,8 +47,12 @@ public static class DragonPrefabLayout
         // The visual: animator, level scaling, anim events, head aim and ground IK, with the bones.
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<LevelEffects>();
-        Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>();
-        Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>();
+        foreach (var (name, at) in new[] { ("M2_hit_head", new Vector3(0f, 3.5f, 4f)), ("M2_hit_body", new Vector3(0f, 2f, 0f)) })
+        {
+            Transform hit = Child(visual, name, at);
+            hit.gameObject.layer = LayerMask.NameToLayer("hitbox");
+            hit.gameObject.AddComponent<CapsuleCollider>();
+        }
         Transform neck1 = Child(visual, "Neck1", new Vector3(0f, 3f, 2f));
         Transform neck2 = Child(neck1, "Neck2", new Vector3(0f, 0.3f, 1f));
         Transform head = Child(neck2, "Head", new Vector3(0f, 0.2f, 1f));

@@ -657,7 +657,7 @@ public class Sadle : MonoBehaviour, IDoodadController
             return true;
         }
         if (m_speed == Speed.Turn) m_monsterAI?.LookTowards(m_controlDir);
-        else m_monsterAI?.MoveTowards(m_controlDir, m_speed == Speed.Run);
+        else m_monsterAI?.MoveTowards(m_controlDir, m_speed == Speed.Run && HaveStamina()); // an exhausted mount walks
         return true;
     }
 
