@@ -46,8 +46,10 @@ public static class DragonPrefabLayout
         // The visual: animator, level scaling, anim events, head aim and ground IK, with the bones.
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<LevelEffects>();
-        Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>();
-        Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>();
+        // A creature's body and hit colliders sit on the host's character and hitbox layers.
+        go.layer = LayerMask.NameToLayer("character");
+        Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>().gameObject.layer = LayerMask.NameToLayer("hitbox");
+        Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>().gameObject.layer = LayerMask.NameToLayer("hitbox");
         Transform neck1 = Child(visual, "Neck1", new Vector3(0f, 3f, 2f));
         Transform neck2 = Child(neck1, "Neck2", new Vector3(0f, 0.3f, 1f));
         Transform head = Child(neck2, "Head", new Vector3(0f, 0.2f, 1f));
@@ -103,10 +105,12 @@ public static class DragonPrefabLayout
         var run = go.AddComponent<MovementDamage>();
         run.m_runDamageObject = Child(go.transform, "RunDamage", new Vector3(0f, 1f, 3f)).gameObject;
         go.AddComponent<DragonRideControl>();
+        // The flight wind loop comes with the dragon's assets; DragonFlightWindSound looks it up by name.
+        new AudioClip { name = "M2Dragon_wind_sfx" };
     }
 
-    // The bundle's controller: the clips with their events, the float curves of the ground IK and
-    // the fire states carrying FireBreathStateBehaviour.
+    // The bundle's controller: the clips with their events and curves (wing lift, the ground IK's
+    // weights), the take-off and landing transitions and the fire states carrying FireBreathStateBehaviour.
     private static RuntimeAnimatorController Controller()
     {
         AnimationClip Clip(string name, float length, params AnimationEvent[] events) =>
@@ -114,15 +118,26 @@ public static class DragonPrefabLayout
         var flap = Clip("Flap", 2.4f, new AnimationEvent { functionName = "WingFlap", time = 0.4f });
         var land = Clip("Land", 2f, new AnimationEvent { functionName = "Touchdown", time = 1.2f });
         var takeoff = Clip("Takeoff", 1.5f, new AnimationEvent { functionName = "TakeoffDone", time = 1.4f });
+        var idle = Clip("Idle", 2f);
+        // The wing-beat lift of the three beats of Flap and the jump of Takeoff; the feet stand down in Idle.
+        flap.curves["LiftCurve"] = new AnimationCurve(Enumerable.Range(0, 7).Select(k => new Keyframe(k * 0.4f, k % 2)).ToArray());
+        takeoff.curves["LiftCurve"] = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.3f, 1f), new Keyframe(1.2f, 1f), new Keyframe(1.5f, 0.5f));
+        foreach (string ik in new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }) idle.curves[ik] = new AnimationCurve(new Keyframe(0f, 1f));
         var breath = Clip("Breath", 3f);
         var burst = Clip("FireBurst", 1.5f);
         var controller = new RuntimeAnimatorController
         {
-            animationClips = new[] { Clip("Idle", 2f), Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f) },
-            parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }
-                .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray()
+            animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f) },
+            parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br", "LiftCurve" }
+                .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray(),
+            defaultState = "Idle"
         };
-        controller.states["Idle"] = (controller.animationClips[0], null, 1f);
+        controller.triggers["fly_takeoff"] = "Takeoff";
+        controller.triggers["fly_land"] = "Land";
+        controller.exits["Takeoff"] = "Flap";
+        controller.exits["Flap"] = "Flap";
+        controller.exits["Land"] = "Idle";
+        controller.states["Idle"] = (idle, null, 1f);
         controller.states["Flap"] = (flap, null, 1f);
         controller.states["Land"] = (land, null, 1f);
         controller.states["Takeoff"] = (takeoff, null, 1f);

@@ -9,13 +9,13 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public static readonly int s_forwardSpeed = "forward_speed".GetStableHashCode();
-    public static readonly int s_sidewaySpeed = "sideway_speed".GetStableHashCode();
-    public static readonly int s_turnSpeed = "turn_speed".GetStableHashCode();
-    public static readonly int s_flying = "flying".GetStableHashCode();
-    public static readonly int s_onGround = "onGround".GetStableHashCode();
-    public static readonly int s_inWater = "inWater".GetStableHashCode();
-    public static readonly int s_encumbered = "encumbered".GetStableHashCode();
+    public static readonly int s_forwardSpeed = Animator.StringToHash("forward_speed");
+    public static readonly int s_sidewaySpeed = Animator.StringToHash("sideway_speed");
+    public static readonly int s_turnSpeed = Animator.StringToHash("turn_speed");
+    public static readonly int s_flying = Animator.StringToHash("flying");
+    public static readonly int s_onGround = Animator.StringToHash("onGround");
+    public static readonly int s_inWater = Animator.StringToHash("inWater");
+    public static readonly int s_encumbered = Animator.StringToHash("encumbered");
     private static readonly List<Character> s_characters = new List<Character>();
 
     public ZNetView m_nview;
@@ -535,10 +535,41 @@ public class MonsterAI : BaseAI
         UpdateAI(Time.fixedDeltaTime);
     }
 
+    public float m_groundDuration = 10f;
+    public float m_airDuration = 10f;
+    private float m_randomFlyTimer;
+
     public void UpdateAI(float dt)
     {
-        if (m_targetCreature == null || m_character == null || m_character.IsDead()) return;
+        if (m_character == null || m_character.IsDead()) return;
+        if (m_targetCreature == null) { if (m_randomFly) RandomFly(dt); return; }
         if (Vector3.Distance(m_targetCreature.transform.position, transform.position) <= m_attackRange) DoAttack(m_targetCreature, false);
+    }
+
+    /// <summary>An idle flier takes off after m_groundDuration and lands after m_airDuration; in the air it heads for
+    /// a random point m_randomMoveRange away, m_flyAltitudeMin..Max over the ground, new when the timer runs out
+    /// (each m_randomMoveInterval).</summary>
+    private void RandomFly(float dt)
+    {
+        m_randomFlyTimer += dt;
+        bool flying = m_character.IsFlying();
+        if (m_randomFlyTimer > (flying ? m_airDuration : m_groundDuration))
+        {
+            m_randomFlyTimer = 0f;
+            if (flying) m_character.Land(); else m_character.TakeOff();
+            return;
+        }
+        if (!flying) return;
+        m_randomMoveUpdateTimer -= dt;
+        if (m_randomMoveUpdateTimer <= 0f)
+        {
+            m_randomMoveUpdateTimer = m_randomMoveInterval;
+            Vector3 target = transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward * m_randomMoveRange;
+            float ground = Physics.Raycast(target + Vector3.up * 1000f, Vector3.down, out RaycastHit hit, 2000f, m_solidRayMask) ? hit.point.y : 0f;
+            m_randomMoveTarget = new Vector3(target.x, ground + UnityEngine.Random.Range(m_flyAltitudeMin, m_flyAltitudeMax), target.z);
+        }
+        MoveTowards(m_randomMoveTarget - transform.position, false);
+        LookTowards(m_randomMoveTarget - transform.position);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

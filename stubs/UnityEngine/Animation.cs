@@ -36,6 +36,30 @@ namespace UnityEngine
     {
         public float length = 1f;
         public AnimationEvent[] events = new AnimationEvent[0];
+        /// <summary>Stand-in setup: the clip's curves that drive the float parameter of the same name.</summary>
+        public readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
+    }
+
+    public struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    /// <summary>Linear between the keys, held beyond the ends.</summary>
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+                if (time <= keys[i].time)
+                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
+            return keys[keys.Length - 1].value;
+        }
     }
 
     /// <summary>The controller: clips, parameters and the states of layer 0 with their behaviours.</summary>
@@ -46,6 +70,11 @@ namespace UnityEngine
         /// <summary>Stand-in setup: state name → (clip, behaviours, speed).</summary>
         public readonly Dictionary<string, (AnimationClip clip, StateMachineBehaviour[] behaviours, float speed)> states =
             new Dictionary<string, (AnimationClip, StateMachineBehaviour[], float)>();
+        /// <summary>Stand-in setup: the state entered first, a trigger's name → the state it enters,
+        /// and a state → the state it goes on to when its clip ends.</summary>
+        public string defaultState;
+        public readonly Dictionary<string, string> triggers = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> exits = new Dictionary<string, string>();
     }
 
     public struct AnimatorStateInfo
@@ -67,8 +96,8 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        private Dictionary<int, float> _floats = new Dictionary<int, float>();
+        private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         private string _state, _next;
         private AnimatorStateInfo _current, _nextInfo;
         private float _transitionLeft;
@@ -87,6 +116,15 @@ namespace UnityEngine
                 foreach (char c in name ?? "") hash = (hash ^ c) * 16777619;
                 return (int)hash;
             }
+        }
+
+        /// <summary>A copy keeps its own parameters, as each Animator instance does.</summary>
+        internal override Object CloneObject()
+        {
+            var copy = (Animator)base.CloneObject();
+            copy._floats = new Dictionary<int, float>(_floats);
+            copy._bools = new Dictionary<int, bool>(_bools);
+            return copy;
         }
 
         public void SetFloat(int id, float value) => _floats[id] = value;
@@ -150,15 +188,23 @@ namespace UnityEngine
 
         private void Update()
         {
+            if (runtimeAnimatorController == null) return;
+            if (_state == null && runtimeAnimatorController.defaultState != null) Play(runtimeAnimatorController.defaultState);
+            foreach (var trigger in runtimeAnimatorController.triggers)
+                if (GetBool(trigger.Key)) { ResetTrigger(trigger.Key); Play(trigger.Value); }
             if (_state == null) return;
             float dt = Time.deltaTime * speed;
             float before = _current.normalizedTime * _current.length;
             _current.normalizedTime += dt * _current.speed * _current.speedMultiplier / Mathf.Max(0.0001f, _current.length);
             float after = _current.normalizedTime * _current.length;
             if (runtimeAnimatorController.states.TryGetValue(_state, out var state) && state.clip != null)
+            {
                 foreach (var evt in state.clip.events)
                     if (evt.time >= before && evt.time < after) Fire(evt, state.clip);
+                foreach (var curve in state.clip.curves) SetFloat(curve.Key, curve.Value.Evaluate(after));
+            }
             Callbacks(_state, _current, (b, a, i) => b.OnStateUpdate(a, i, 0));
+            if (_current.normalizedTime >= 1f && runtimeAnimatorController.exits.TryGetValue(_state, out string exit)) { Play(exit); return; }
             if (_next == null) return;
             _transitionLeft -= dt;
             if (_transitionLeft <= 0f) Play(_next);

@@ -250,8 +250,12 @@ namespace UnityEngine
                 tMax = Mathf.Min(tMax, far);
                 if (tMin > tMax) return false;
             }
+            // A cast that starts inside the collider does not hit it, as in Unity.
+            if (axis < 0) return false;
             distance = tMin;
-            if (axis >= 0) { Vector3 n = Vector3.zero; n[axis] = sign; normal = n; }
+            Vector3 n = Vector3.zero;
+            n[axis] = sign;
+            normal = n;
             return true;
         }
     }
