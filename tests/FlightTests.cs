@@ -112,10 +112,9 @@ public class FlightTests
         // Looking right and up steers: the body yaws toward the view and the nose comes up.
         rider.m_lookDirInput = new Vector3(1f, 0.5f, 0f).normalized;
         Ride(rider, 25, Vector3.forward);
-        Assert.True(dragon.m_currentTurnVel > 0.05f && dragon.transform.forward.y > 0.1f, "turn " + dragon.m_currentTurnVel + dragon.transform.forward);
+        Assert.True(dragon.m_currentTurnVel > 0.05f && dragon.transform.forward.y > 0.1f);
         Ride(rider, 150, Vector3.forward);
-        Vector3 nose = dragon.transform.forward;
-        Assert.True(nose.x > 0.8f, "nose " + nose);
+        Assert.True(dragon.transform.forward.x > 0.8f);
 
         // Flap stamina spent low over the ground: the beat is refused and an approach begins.
         rider.m_lookDirInput = new Vector3(1f, -0.8f, 0f).normalized;
