@@ -28,8 +28,12 @@ public static class DragonPrefabLayout
                 Child(go.transform, "light", Vector3.zero).gameObject.AddComponent<Light>().gameObject.AddComponent<LightFlicker>();
                 Set(go.AddComponent<DragonBreathFireVfx>(), "flames", flames);
                 Set(go.GetComponent<DragonBreathFireVfx>(), "groundFire", Child(go.transform, "groundFire", Vector3.zero));
+                s_fireVfxEvents.ForEach(e => e.objectReferenceParameter = go);
                 break;
-            case "M2Dragon_breath_sfx": go.AddComponent<ZSFX>().gameObject.AddComponent<AudioSource>(); break;
+            case "M2Dragon_breath_sfx":
+                go.AddComponent<ZSFX>().gameObject.AddComponent<AudioSource>();
+                s_fireSfxEvents.ForEach(e => e.objectReferenceParameter = go);
+                break;
         }
     }
 
@@ -46,6 +50,7 @@ public static class DragonPrefabLayout
         // The visual: animator, level scaling, anim events, head aim and ground IK, with the bones.
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<LevelEffects>();
+        visual.gameObject.AddComponent<AnimationEffect>();
         Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>();
         Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>();
         Transform neck1 = Child(visual, "Neck1", new Vector3(0f, 3f, 2f));
@@ -105,8 +110,20 @@ public static class DragonPrefabLayout
         go.AddComponent<DragonRideControl>();
     }
 
+    // The fire clips' events that attach the bundle's breath vfx and sound to the mouth.
+    private static readonly System.Collections.Generic.List<AnimationEvent> s_fireVfxEvents = new(), s_fireSfxEvents = new();
+
+    private static AnimationEvent[] FireEvents()
+    {
+        var vfx = new AnimationEvent { functionName = "Attach", stringParameter = "MouthSocket", time = 0.1f };
+        var sfx = new AnimationEvent { functionName = "Attach", stringParameter = "MouthSocket", time = 0.1f };
+        s_fireVfxEvents.Add(vfx);
+        s_fireSfxEvents.Add(sfx);
+        return new[] { vfx, sfx };
+    }
+
     // The bundle's controller: the clips with their events, the float curves of the ground IK and
-    // the fire states carrying FireBreathStateBehaviour.
+    // the fire states carrying FireBreathStateBehaviour, entered by the attacks' triggers.
     private static RuntimeAnimatorController Controller()
     {
         AnimationClip Clip(string name, float length, params AnimationEvent[] events) =>
@@ -114,11 +131,11 @@ public static class DragonPrefabLayout
         var flap = Clip("Flap", 2.4f, new AnimationEvent { functionName = "WingFlap", time = 0.4f });
         var land = Clip("Land", 2f, new AnimationEvent { functionName = "Touchdown", time = 1.2f });
         var takeoff = Clip("Takeoff", 1.5f, new AnimationEvent { functionName = "TakeoffDone", time = 1.4f });
-        var breath = Clip("Breath", 3f);
-        var burst = Clip("FireBurst", 1.5f);
+        var breath = Clip("Breath", 3f, FireEvents());
+        var burst = Clip("FireBurst", 1.5f, FireEvents());
         var controller = new RuntimeAnimatorController
         {
-            animationClips = new[] { Clip("Idle", 2f), Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f) },
+            animationClips = new[] { Clip("Idle", 2f), Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f, new AnimationEvent { functionName = "BiteVoice", time = 0.3f }) },
             parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }
                 .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray()
         };
@@ -126,9 +143,16 @@ public static class DragonPrefabLayout
         controller.states["Flap"] = (flap, null, 1f);
         controller.states["Land"] = (land, null, 1f);
         controller.states["Takeoff"] = (takeoff, null, 1f);
-        controller.states["attack_breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
-        controller.states["attack_fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
-        controller.states["attack_bite"] = (controller.animationClips[7], null, 1f);
+        controller.states["cold breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["bite"] = (controller.animationClips[7], null, 1f);
+        controller.defaultState = "Idle";
+        controller.transitions.Add((null, DragonAttackTypes.Breath, "cold breath", 0.1f));
+        controller.transitions.Add((null, DragonAttackTypes.FireBurst, "fire_burst", 0.1f));
+        controller.transitions.Add((null, DragonAttackTypes.Bite, "bite", 0.1f));
+        controller.transitions.Add(("cold breath", "attack_abort", "Idle", 0.2f));
+        controller.transitions.Add(("fire_burst", null, "Idle", 0.2f));
+        controller.transitions.Add(("bite", null, "Idle", 0.2f));
         return controller;
     }
 
@@ -143,6 +167,7 @@ public static class DragonPrefabLayout
         shared.m_name = attack;
         shared.m_attack.m_attackAnimation = attack;
         shared.m_attack.m_damage = damage;
+        shared.m_attack.m_attackRange = shared.m_aiAttackRange = attack == DragonAttackTypes.Bite ? 4f : 20f;
         shared.m_attack.m_loopingAttack = attack == DragonAttackTypes.Breath;
         return item;
     }

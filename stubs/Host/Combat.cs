@@ -49,7 +49,11 @@ public class Attack
     }
 
     public bool IsDone() => m_abort || (!m_loopingAttack && m_time >= m_attackDuration);
-    public void Abort() => m_abort = true;
+    public void Abort()
+    {
+        if (m_loopingAttack) m_zanim?.SetTrigger("attack_abort");
+        m_abort = true;
+    }
 
     public Transform GetAttackOrigin() => m_character.transform;
 

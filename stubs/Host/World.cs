@@ -31,9 +31,26 @@ public class EffectList
 
 public class Ship : MonoBehaviour { }
 
+/// <summary>Clip events on the animator's object: Attach puts the event's prefab on the named bone until removed.</summary>
 public class AnimationEffect : MonoBehaviour
 {
-    public void RemoveAttachments() { }
+    private readonly List<GameObject> m_attachments = new List<GameObject>();
+
+    public void Attach(AnimationEvent e)
+    {
+        if (!(e.objectReferenceParameter is GameObject prefab)) return;
+        Transform bone = e.stringParameter.Length > 0 ? Utils.FindChild(transform, e.stringParameter) : null;
+        if (bone == null) bone = transform;
+        GameObject attachment = Object.Instantiate(prefab, bone.position, bone.rotation);
+        attachment.transform.SetParent(bone, true);
+        m_attachments.Add(attachment);
+    }
+
+    public void RemoveAttachments()
+    {
+        foreach (GameObject attachment in m_attachments) Object.Destroy(attachment);
+        m_attachments.Clear();
+    }
 }
 
 public class LightFlicker : MonoBehaviour { }

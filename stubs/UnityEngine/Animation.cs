@@ -29,7 +29,10 @@ namespace UnityEngine
         public string functionName;
         public float time;
         public float floatParameter;
+        public string stringParameter = "";
+        public Object objectReferenceParameter;
         public AnimatorClipInfo animatorClipInfo;
+        public AnimatorStateInfo animatorStateInfo;
     }
 
     public class AnimationClip : Object
@@ -46,6 +49,11 @@ namespace UnityEngine
         /// <summary>Stand-in setup: state name → (clip, behaviours, speed).</summary>
         public readonly Dictionary<string, (AnimationClip clip, StateMachineBehaviour[] behaviours, float speed)> states =
             new Dictionary<string, (AnimationClip, StateMachineBehaviour[], float)>();
+        /// <summary>Stand-in setup: the state entered first.</summary>
+        public string defaultState;
+        /// <summary>Stand-in setup: from state (null = any state) → to state, on a trigger (null = at the end of the clip).</summary>
+        public readonly List<(string from, string trigger, string to, float duration)> transitions =
+            new List<(string, string, string, float)>();
     }
 
     public struct AnimatorStateInfo
@@ -150,6 +158,7 @@ namespace UnityEngine
 
         private void Update()
         {
+            if (_state == null && runtimeAnimatorController?.defaultState != null) Play(runtimeAnimatorController.defaultState);
             if (_state == null) return;
             float dt = Time.deltaTime * speed;
             float before = _current.normalizedTime * _current.length;
@@ -158,16 +167,31 @@ namespace UnityEngine
             if (runtimeAnimatorController.states.TryGetValue(_state, out var state) && state.clip != null)
                 foreach (var evt in state.clip.events)
                     if (evt.time >= before && evt.time < after) Fire(evt, state.clip);
+            if (_next == null) Transition();
             Callbacks(_state, _current, (b, a, i) => b.OnStateUpdate(a, i, 0));
             if (_next == null) return;
             _transitionLeft -= dt;
             if (_transitionLeft <= 0f) Play(_next);
         }
 
+        // The first transition out of the state whose trigger is set (and then consumed) or whose clip has ended.
+        private void Transition()
+        {
+            foreach (var t in runtimeAnimatorController.transitions)
+            {
+                if ((t.from != null && t.from != _state) || t.to == _state) continue;
+                if (t.trigger == null ? _current.normalizedTime < 1f : !GetBool(t.trigger)) continue;
+                if (t.trigger != null) ResetTrigger(t.trigger);
+                CrossFadeInFixedTime(t.to, t.duration);
+                return;
+            }
+        }
+
         // Calls the event's function on the animator's components, with or without the event.
         private void Fire(AnimationEvent evt, AnimationClip clip)
         {
             evt.animatorClipInfo = new AnimatorClipInfo { clip = clip, weight = 1f };
+            evt.animatorStateInfo = _current;
             foreach (var component in GetComponents<MonoBehaviour>())
             {
                 MethodInfo method = component.GetType().GetMethod(evt.functionName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
