@@ -38,7 +38,7 @@ public class AttackTests
     [Fact]
     public void RiderAttacksPickTheDragonsAttackOnTheGroundAndInTheAir()
     {
-        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(2000f, 0f, 0f), tamed: true);
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1600f, 0f, -1600f), tamed: true);
         Player rider = HostWorld.Mount(dragon);
         Sadle saddle = dragon.GetComponent<Tameable>().m_saddle;
         HostWorld.Tick(2);
@@ -67,5 +67,72 @@ public class AttackTests
         Controls(rider);
         dragon.m_flying = false;
         Done(dragon, rider);
+    }
+
+    [Fact]
+    public void AimFollowsTheRidersTargetTheBurstEnemyAndTheAiTargetAndBendsTheNeck()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1700f, 0f, -1600f), tamed: true);
+        Player rider = HostWorld.Mount(dragon);
+        var head = dragon.GetComponentInChildren<DragonHeadAim>();
+        Transform mouth = dragon.transform.Find("Visual/Neck1/Neck2/Head/MouthSocket");
+        Humanoid enemy = Target(dragon.transform.position + new Vector3(8f, 0f, 12f));
+        var camera = new GameObject("GameCamera").AddComponent<GameCamera>();
+        camera.enabled = false; // the rider's view, held still: over the dragon, onto the enemy ahead to the right
+        camera.transform.position = dragon.transform.position + new Vector3(0f, 5f, -4f);
+        camera.transform.LookAt(enemy.GetCenterPoint());
+        HostWorld.Tick(2);
+        Controls(rider);
+        HostWorld.Tick(30);
+
+        Assert.True(head.AimActive);
+        Assert.True((head.AimTarget - enemy.GetCenterPoint()).magnitude < 1f, $"{head.AimTarget} {enemy.GetCenterPoint()}"); // on the enemy
+        var probe = new Attack { m_character = dragon };
+        probe.GetMeleeAttackDir(out Transform origin, out Vector3 dir);
+        Assert.True(Vector3.Angle(dir, head.AimTarget - mouth.position) < 6f); // past the neck's soft yaw limit of 40 degrees
+        Assert.True(Vector3.Angle(mouth.forward, dir) < 3f);
+        Assert.Equal(origin.position, mouth.position);
+        Assert.True(Vector3.Angle(dragon.transform.forward, mouth.forward) > 30f); // the neck turned, the body did not
+
+        // Burst: the nearest enemy ahead, chosen once; one that comes nearer later is not taken.
+        Controls(rider, attack: true);
+        HostWorld.Tick(8);
+        Humanoid nearer = Target(dragon.transform.position + new Vector3(0f, 0f, 6f));
+        HostWorld.Tick(8);
+        Assert.Equal(dragon.transform.position + dragon.transform.forward * new Vector2(8f, 12f).magnitude + Vector3.up, head.AimTarget);
+        HostWorld.Tick(80);
+        Object.Destroy(enemy.gameObject);
+        Object.Destroy(nearer.gameObject);
+        // No enemy at all: the burst aims 8 m ahead and 1 m up.
+        Controls(rider, attack: true);
+        HostWorld.Tick(8);
+        Assert.Equal(dragon.transform.position + dragon.transform.forward * 8f + Vector3.up, head.AimTarget);
+        HostWorld.Tick(80);
+
+        // Unridden: the AI's target while breathing, written to the ZDO; a client aims at the ZDO value.
+        dragon.GetComponent<Tameable>().m_saddle.OnUseStop(rider);
+        Humanoid prey = Target(dragon.transform.position + new Vector3(-6f, 0f, 8f));
+        var ai = dragon.GetComponent<MonsterAI>();
+        ai.SetTargetCreature(prey);
+        dragon.EquipItem(dragon.GetInventory().GetAllItems().First(i => i.m_shared.m_attack.m_attackAnimation == DragonAttackTypes.Breath));
+        Assert.True(ai.DoAttack(prey, false));
+        HostWorld.Tick(50); // the dragon has turned to it
+        Vector3 bodyAxis = dragon.transform.position + dragon.transform.forward * 10f + Vector3.up; // its range and height, along the body
+        Assert.True((head.AimTarget - bodyAxis).magnitude < 0.01f, $"{head.AimTarget} {bodyAxis}");
+        ZDO zdo = dragon.GetComponent<ZNetView>().GetZDO();
+        int key = "M2Dragon_AimTarget".GetStableHashCode();
+        Assert.True((head.AimTarget - zdo.GetVec3(key, Vector3.zero)).magnitude <= 0.05f); // written for the clients
+        zdo.SetOwner(2);
+        zdo.Set(key, bodyAxis + Vector3.up);
+        HostWorld.Tick(1);
+        Assert.Equal(bodyAxis + Vector3.up, head.AimTarget);
+        zdo.SetOwner(ZNet.LocalUid);
+        dragon.m_currentAttack.Abort();
+
+        // Anyone else's melee direction stays the game's own.
+        new Attack { m_character = prey }.GetMeleeAttackDir(out Transform preyOrigin, out Vector3 preyDir);
+        Assert.Equal((prey.transform, prey.transform.forward), (preyOrigin, preyDir));
+        Object.Destroy(camera.gameObject);
+        Done(dragon, null, prey);
     }
 }
