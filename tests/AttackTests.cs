@@ -135,4 +135,52 @@ public class AttackTests
         Object.Destroy(camera.gameObject);
         Done(dragon, null, prey);
     }
+
+    [Fact]
+    public void FireBreathHitsAlongTheAimInItsWindowWithItsEffectsAndPaysStamina()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1800f, 0f, -1600f), tamed: true);
+        Player rider = HostWorld.Mount(dragon);
+        Sadle saddle = dragon.GetComponent<Tameable>().m_saddle;
+        var events = dragon.GetComponentInChildren<DragonAnimEvents>();
+        Transform mouth = dragon.transform.Find("Visual/Neck1/Neck2/Head/MouthSocket");
+        Vector3 at = dragon.transform.position;
+        Humanoid ahead = Target(at + new Vector3(1f, 0f, 10f)), behind = Target(at + new Vector3(0f, 0f, -6f)), far = Target(at + new Vector3(0f, 0f, 26f));
+        var camera = new GameObject("GameCamera").AddComponent<GameCamera>();
+        camera.enabled = false;
+        camera.transform.position = at + new Vector3(0f, 5f, -4f);
+        HostWorld.Tick(2);
+
+        Controls(rider, attack: true, block: true); // held on the ground with block: the breath
+        HostWorld.Tick(12);
+        Assert.True(events.InFireState);
+        var vfx = Object.FindObjectsOfType<DragonBreathFireVfx>().Single();
+        Assert.Equal(mouth.position, vfx.transform.position);
+        Assert.Single(Object.FindObjectsOfType<ZSFX>().Where(s => s.name == "M2Dragon_breath_sfx(Clone)"));
+        HostWorld.Tick(20); // two hits of 30, each paid with 2 stamina
+        Assert.Equal((440f, 500f, 500f), (ahead.GetHealth(), behind.GetHealth(), far.GetHealth()));
+        Assert.True(camera.m_shakeIntensity > 0f); // the hit shakes the rider's camera instead of freezing the frame
+
+        Controls(rider); // released: the window closes and the flames go
+        HostWorld.Tick(12);
+        Assert.False(events.InFireState);
+        Assert.False(vfx);
+        Assert.Empty(Object.FindObjectsOfType<ZSFX>().Where(s => s.name == "M2Dragon_breath_sfx(Clone)"));
+        // A flame attached outside the window is removed at once.
+        AnimationEvent attach = dragon.GetComponentInChildren<Animator>().runtimeAnimatorController.animationClips.Single(c => c.name == "Breath").events[0];
+        dragon.GetComponentInChildren<AnimationEffect>().Attach(attach);
+        Assert.Equal("M2Dragon_breath_vfx_fire", attach.objectReferenceParameter.name);
+        Assert.Empty(Object.FindObjectsOfType<DragonBreathFireVfx>());
+
+        // Without the stamina for a hit, the breath ends unpaid and hits nothing.
+        Controls(rider, attack: true, block: true);
+        HostWorld.Tick(12);
+        saddle.SetStamina(0f);
+        HostWorld.Tick(8);
+        Assert.False(dragon.InAttack());
+        Assert.Equal(440f, ahead.GetHealth());
+        Controls(rider);
+        Object.Destroy(camera.gameObject);
+        Done(dragon, rider, ahead, behind, far);
+    }
 }
