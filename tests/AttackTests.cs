@@ -114,7 +114,7 @@ public class AttackTests
         Humanoid prey = Target(dragon.transform.position + new Vector3(-6f, 0f, 8f));
         var ai = dragon.GetComponent<MonsterAI>();
         ai.SetTargetCreature(prey);
-        dragon.EquipItem(dragon.GetInventory().GetAllItems().First(i => i.m_shared.m_attack.m_attackAnimation == DragonAttackTypes.Breath));
+        dragon.EquipItem(Weapon(dragon, DragonAttackTypes.Breath));
         Assert.True(ai.DoAttack(prey, false));
         HostWorld.Tick(50); // the dragon has turned to it
         Vector3 bodyAxis = dragon.transform.position + dragon.transform.forward * 10f + Vector3.up; // its range and height, along the body
@@ -183,4 +183,84 @@ public class AttackTests
         Object.Destroy(camera.gameObject);
         Done(dragon, rider, ahead, behind, far);
     }
+
+    [Fact]
+    public void WildDragonInTheAirAttacksOnlyWithItsAirBreath()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1900f, 20f, -1600f), tamed: false);
+        Humanoid prey = Target(new Vector3(1900f, 0f, -1575f));
+        var ai = dragon.GetComponent<MonsterAI>();
+        ai.SetTargetCreature(prey);
+        ai.SetAlerted(true);
+        dragon.EquipItem(Weapon(dragon, DragonAttackTypes.Breath));
+        HostWorld.Tick(1);
+        dragon.m_flying = true; // aloft when the prey comes into view
+
+        Assert.False(ai.DoAttack(prey, false)); // the AI's own attack is held back in flight
+        Assert.False(dragon.InAttack());
+        HostWorld.Tick(100); // the air pass starts the breath once aimed at the prey within 30 m
+        Assert.Equal(DragonAttackTypes.Breath, dragon.m_currentAttack.m_attackAnimation);
+        Assert.True(dragon.InAttack());
+
+        dragon.m_currentAttack.Abort();
+        Assert.True(ai.DoAttack(null, false)); // without a target nothing is held back
+        dragon.m_currentAttack.Abort();
+        Done(dragon, null, prey);
+    }
+
+    [Fact]
+    public void RiddenDragonTakesNoBackstabBonus()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1500f, 0f, -1500f), tamed: true);
+        Humanoid other = Target(new Vector3(1500f, 0f, -1490f));
+        float Damage(Character character)
+        {
+            var hit = new HitData { m_backstabBonus = 3f, m_staggerMultiplier = 0f };
+            hit.m_damage.m_slash = 2f;
+            float before = character.GetHealth();
+            character.Damage(hit);
+            return before - character.GetHealth();
+        }
+
+        Assert.Equal(6f, Damage(dragon));
+        Player rider = HostWorld.Mount(dragon);
+        HostWorld.Tick(1);
+        Assert.Equal(2f, Damage(dragon));
+        Assert.Equal(6f, Damage(other)); // anyone else keeps it
+        Done(dragon, rider, other);
+    }
+
+    [Fact]
+    public void AnimEventVoicesPlayAndTheChancedGrowlOnlyOnTheOwner()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1400f, 0f, -1500f), tamed: true);
+        Player rider = HostWorld.Mount(dragon);
+        var events = dragon.GetComponentInChildren<DragonAnimEvents>();
+        int Count(GameObject sfx) => Object.FindObjectsOfType<ZSFX>().Count(s => s.name == sfx.name + "(Clone)");
+        int bites = Count(DragonCreature.BiteVoiceSfx), growls = Count(DragonCreature.GrowlSfxNetworked), roars = Count(DragonCreature.RoarSfx);
+        HostWorld.Tick(2);
+
+        Controls(rider, secondary: true);
+        HostWorld.Tick(30); // the bite clip's voice event
+        Assert.Equal(bites + 1, Count(DragonCreature.BiteVoiceSfx));
+        HostWorld.Tick(80);
+        var chance = new AnimationEvent { floatParameter = 0.9999f, animatorClipInfo = new AnimatorClipInfo { weight = 1f } };
+        events.Growl(chance);
+        Assert.Equal(growls + 1, Count(DragonCreature.GrowlSfxNetworked));
+        HostWorld.Tick(80);
+        events.BiteVoice(chance); // a chance on a voice without a networked sound plays nothing
+        Assert.Equal(bites + 1, Count(DragonCreature.BiteVoiceSfx));
+
+        ZDO zdo = dragon.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(2);
+        events.Growl(chance);
+        Assert.Equal(growls + 1, Count(DragonCreature.GrowlSfxNetworked));
+        events.Roar(new AnimationEvent { animatorClipInfo = new AnimatorClipInfo { weight = 1f } });
+        Assert.Equal(roars + 1, Count(DragonCreature.RoarSfx)); // unchanced voices play on every peer
+        zdo.SetOwner(ZNet.LocalUid);
+        Done(dragon, rider);
+    }
+
+    private static ItemDrop.ItemData Weapon(Humanoid dragon, string attack) =>
+        dragon.GetInventory().GetAllItems().First(i => i.m_shared.m_attack.m_attackAnimation == attack);
 }

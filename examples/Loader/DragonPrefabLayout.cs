@@ -39,6 +39,7 @@ public static class DragonPrefabLayout
 
     private static void Dragon(GameObject go)
     {
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         var capsule = go.AddComponent<CapsuleCollider>();
@@ -51,8 +52,8 @@ public static class DragonPrefabLayout
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<LevelEffects>();
         visual.gameObject.AddComponent<AnimationEffect>();
-        Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>();
-        Child(visual, "M2_hit_body", new Vector3(0f, 2f, 0f)).gameObject.AddComponent<CapsuleCollider>();
+        foreach (var (hit, at) in new[] { ("M2_hit_head", new Vector3(0f, 3.5f, 4f)), ("M2_hit_body", new Vector3(0f, 2f, 0f)) })
+            Child(visual, hit, at).gameObject.AddComponent<CapsuleCollider>().gameObject.layer = go.layer;
         Transform neck1 = Child(visual, "Neck1", new Vector3(0f, 3f, 2f));
         Transform neck2 = Child(neck1, "Neck2", new Vector3(0f, 0.3f, 1f));
         Transform head = Child(neck2, "Head", new Vector3(0f, 0.2f, 1f));
