@@ -7,8 +7,6 @@ namespace Dragonlands.Tests;
 
 public class AttackTests
 {
-    private static readonly Vector3[] NoInput = new Vector3[0];
-
     /// <summary>A creature as the host spawns one: net view, body, a collider on the character layer.</summary>
     private static Humanoid Target(Vector3 at)
     {
@@ -55,7 +53,7 @@ public class AttackTests
         HostWorld.Tick(60);
         Controls(rider, attack: true, block: true);
         Assert.Equal(DragonAttackTypes.Breath, dragon.m_currentAttack.m_attackAnimation);
-        Controls(rider);
+        Controls(rider); // letting go ends the held breath
         Assert.False(dragon.InAttack());
 
         dragon.m_flying = true;
@@ -86,7 +84,7 @@ public class AttackTests
         HostWorld.Tick(30);
 
         Assert.True(head.AimActive);
-        Assert.True((head.AimTarget - enemy.GetCenterPoint()).magnitude < 1f, $"{head.AimTarget} {enemy.GetCenterPoint()}"); // on the enemy
+        Assert.True((head.AimTarget - enemy.GetCenterPoint()).magnitude < 1f); // on the enemy
         var probe = new Attack { m_character = dragon };
         probe.GetMeleeAttackDir(out Transform origin, out Vector3 dir);
         Assert.True(Vector3.Angle(dir, head.AimTarget - mouth.position) < 6f); // past the neck's soft yaw limit of 40 degrees
@@ -118,7 +116,7 @@ public class AttackTests
         Assert.True(ai.DoAttack(prey, false));
         HostWorld.Tick(50); // the dragon has turned to it
         Vector3 bodyAxis = dragon.transform.position + dragon.transform.forward * 10f + Vector3.up; // its range and height, along the body
-        Assert.True((head.AimTarget - bodyAxis).magnitude < 0.01f, $"{head.AimTarget} {bodyAxis}");
+        Assert.True((head.AimTarget - bodyAxis).magnitude < 0.01f);
         ZDO zdo = dragon.GetComponent<ZNetView>().GetZDO();
         int key = "M2Dragon_AimTarget".GetStableHashCode();
         Assert.True((head.AimTarget - zdo.GetVec3(key, Vector3.zero)).magnitude <= 0.05f); // written for the clients
