@@ -32,7 +32,6 @@ namespace UnityEngine
         public string stringParameter = "";
         public Object objectReferenceParameter;
         public AnimatorClipInfo animatorClipInfo;
-        public AnimatorStateInfo animatorStateInfo;
     }
 
     public class AnimationClip : Object
@@ -191,7 +190,6 @@ namespace UnityEngine
         private void Fire(AnimationEvent evt, AnimationClip clip)
         {
             evt.animatorClipInfo = new AnimatorClipInfo { clip = clip, weight = 1f };
-            evt.animatorStateInfo = _current;
             foreach (var component in GetComponents<MonoBehaviour>())
             {
                 MethodInfo method = component.GetType().GetMethod(evt.functionName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
