@@ -28,13 +28,18 @@ public static class DragonPrefabLayout
                 Child(go.transform, "light", Vector3.zero).gameObject.AddComponent<Light>().gameObject.AddComponent<LightFlicker>();
                 Set(go.AddComponent<DragonBreathFireVfx>(), "flames", flames);
                 Set(go.GetComponent<DragonBreathFireVfx>(), "groundFire", Child(go.transform, "groundFire", Vector3.zero));
+                s_fireVfxEvents.ForEach(e => e.objectReferenceParameter = go);
                 break;
-            case "M2Dragon_breath_sfx": go.AddComponent<ZSFX>().gameObject.AddComponent<AudioSource>(); break;
+            case "M2Dragon_breath_sfx":
+                go.AddComponent<ZSFX>().gameObject.AddComponent<AudioSource>();
+                s_fireSfxEvents.ForEach(e => e.objectReferenceParameter = go);
+                break;
         }
     }
 
     private static void Dragon(GameObject go)
     {
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         var capsule = go.AddComponent<CapsuleCollider>();
@@ -46,6 +51,7 @@ public static class DragonPrefabLayout
         // The visual: animator, level scaling, anim events, head aim and ground IK, with the bones.
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<LevelEffects>();
+        visual.gameObject.AddComponent<AnimationEffect>();
         // A creature's body and hit colliders sit on the host's character and hitbox layers.
         go.layer = LayerMask.NameToLayer("character");
         Child(visual, "M2_hit_head", new Vector3(0f, 3.5f, 4f)).gameObject.AddComponent<CapsuleCollider>().gameObject.layer = LayerMask.NameToLayer("hitbox");
@@ -109,6 +115,18 @@ public static class DragonPrefabLayout
         new AudioClip { name = "M2Dragon_wind_sfx" };
     }
 
+    // The fire clips' events that attach the bundle's breath vfx and sound to the mouth.
+    private static readonly System.Collections.Generic.List<AnimationEvent> s_fireVfxEvents = new(), s_fireSfxEvents = new();
+
+    private static AnimationEvent[] FireEvents()
+    {
+        var vfx = new AnimationEvent { functionName = "Attach", stringParameter = "MouthSocket", time = 0.1f };
+        var sfx = new AnimationEvent { functionName = "Attach", stringParameter = "MouthSocket", time = 0.1f };
+        s_fireVfxEvents.Add(vfx);
+        s_fireSfxEvents.Add(sfx);
+        return new[] { vfx, sfx };
+    }
+
     // The bundle's controller: the clips with their events and curves (wing lift, the ground IK's
     // weights), the take-off and landing transitions and the fire states carrying FireBreathStateBehaviour.
     private static RuntimeAnimatorController Controller()
@@ -123,11 +141,11 @@ public static class DragonPrefabLayout
         flap.curves["LiftCurve"] = new AnimationCurve(Enumerable.Range(0, 7).Select(k => new Keyframe(k * 0.4f, k % 2)).ToArray());
         takeoff.curves["LiftCurve"] = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.3f, 1f), new Keyframe(1.2f, 1f), new Keyframe(1.5f, 0.5f));
         foreach (string ik in new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }) idle.curves[ik] = new AnimationCurve(new Keyframe(0f, 1f));
-        var breath = Clip("Breath", 3f);
-        var burst = Clip("FireBurst", 1.5f);
+        var breath = Clip("Breath", 3f, FireEvents());
+        var burst = Clip("FireBurst", 1.5f, FireEvents());
         var controller = new RuntimeAnimatorController
         {
-            animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f) },
+            animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f, new AnimationEvent { functionName = "BiteVoice", time = 0.3f }) },
             parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br", "LiftCurve" }
                 .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray(),
             defaultState = "Idle"
@@ -141,9 +159,15 @@ public static class DragonPrefabLayout
         controller.states["Flap"] = (flap, null, 1f);
         controller.states["Land"] = (land, null, 1f);
         controller.states["Takeoff"] = (takeoff, null, 1f);
-        controller.states["attack_breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
-        controller.states["attack_fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
-        controller.states["attack_bite"] = (controller.animationClips[7], null, 1f);
+        controller.states["cold breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
+        controller.states["bite"] = (controller.animationClips[7], null, 1f);
+        controller.transitions.Add((null, DragonAttackTypes.Breath, "cold breath", 0.1f));
+        controller.transitions.Add((null, DragonAttackTypes.FireBurst, "fire_burst", 0.1f));
+        controller.transitions.Add((null, DragonAttackTypes.Bite, "bite", 0.1f));
+        controller.transitions.Add(("cold breath", "attack_abort", "Idle", 0.2f));
+        controller.transitions.Add(("fire_burst", null, "Idle", 0.2f));
+        controller.transitions.Add(("bite", null, "Idle", 0.2f));
         return controller;
     }
 
@@ -158,6 +182,7 @@ public static class DragonPrefabLayout
         shared.m_name = attack;
         shared.m_attack.m_attackAnimation = attack;
         shared.m_attack.m_damage = damage;
+        shared.m_attack.m_attackRange = shared.m_aiAttackRange = attack == DragonAttackTypes.Bite ? 4f : 20f;
         shared.m_attack.m_loopingAttack = attack == DragonAttackTypes.Breath;
         return item;
     }

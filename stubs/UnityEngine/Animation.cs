@@ -29,6 +29,8 @@ namespace UnityEngine
         public string functionName;
         public float time;
         public float floatParameter;
+        public string stringParameter = "";
+        public Object objectReferenceParameter;
         public AnimatorClipInfo animatorClipInfo;
     }
 
@@ -70,11 +72,14 @@ namespace UnityEngine
         /// <summary>Stand-in setup: state name → (clip, behaviours, speed).</summary>
         public readonly Dictionary<string, (AnimationClip clip, StateMachineBehaviour[] behaviours, float speed)> states =
             new Dictionary<string, (AnimationClip, StateMachineBehaviour[], float)>();
-        /// <summary>Stand-in setup: the state entered first, a trigger's name → the state it enters,
+        /// <summary>Stand-in setup: the state entered first, a trigger's name → the state it enters at once,
         /// and a state → the state it goes on to when its clip ends.</summary>
         public string defaultState;
         public readonly Dictionary<string, string> triggers = new Dictionary<string, string>();
         public readonly Dictionary<string, string> exits = new Dictionary<string, string>();
+        /// <summary>Stand-in setup: from state (null = any state) → to state, on a trigger (null = at the end of the clip), cross-faded.</summary>
+        public readonly List<(string from, string trigger, string to, float duration)> transitions =
+            new List<(string, string, string, float)>();
     }
 
     public struct AnimatorStateInfo
@@ -203,11 +208,25 @@ namespace UnityEngine
                     if (evt.time >= before && evt.time < after) Fire(evt, state.clip);
                 foreach (var curve in state.clip.curves) SetFloat(curve.Key, curve.Value.Evaluate(after));
             }
+            if (_next == null) Transition();
             Callbacks(_state, _current, (b, a, i) => b.OnStateUpdate(a, i, 0));
             if (_current.normalizedTime >= 1f && runtimeAnimatorController.exits.TryGetValue(_state, out string exit)) { Play(exit); return; }
             if (_next == null) return;
             _transitionLeft -= dt;
             if (_transitionLeft <= 0f) Play(_next);
+        }
+
+        // The first transition out of the state whose trigger is set (and then consumed) or whose clip has ended.
+        private void Transition()
+        {
+            foreach (var t in runtimeAnimatorController.transitions)
+            {
+                if ((t.from != null && t.from != _state) || t.to == _state) continue;
+                if (t.trigger == null ? _current.normalizedTime < 1f : !GetBool(t.trigger)) continue;
+                if (t.trigger != null) ResetTrigger(t.trigger);
+                CrossFadeInFixedTime(t.to, t.duration);
+                return;
+            }
         }
 
         // Calls the event's function on the animator's components, with or without the event.
