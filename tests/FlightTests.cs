@@ -165,6 +165,7 @@ public class FlightTests
     [Fact]
     public void AWildDragonsAiTakesOffWandersAloftAndLands()
     {
+        Random.InitState(9);
         Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1300f, 0f, 0f), tamed: false);
         var ai = dragon.GetComponent<MonsterAI>();
         DragonTakeoffLanding landing = Landing(dragon);
