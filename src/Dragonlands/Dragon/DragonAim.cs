@@ -15,7 +15,7 @@ namespace Dragonlands.Dragon;
 /// Aim policy and flight-attack origin of a dragon. Applies the head aim target/look state each
 /// frame, supplies the burst target, and exposes the attack line read at fire time.
 /// </summary>
-internal sealed partial class DragonAim
+internal sealed class DragonAim
 {
     /// <summary>
     /// Compared squared against the gap between the stored and the queued point, so a change of

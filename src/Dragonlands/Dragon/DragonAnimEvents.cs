@@ -15,7 +15,7 @@ namespace Dragonlands.Dragon;
 /// Target of the animator's clip events: wing flaps, voice sounds, takeoff and touchdown, and
 /// the fire-breath window.
 /// </summary>
-internal partial class DragonAnimEvents : MonoBehaviour
+internal class DragonAnimEvents : MonoBehaviour
 {
     /// <summary>
     /// Events from clips blended in below this weight are ignored; for example, a flap clip at 0.2

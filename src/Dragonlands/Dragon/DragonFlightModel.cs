@@ -16,7 +16,7 @@ namespace Dragonlands.Dragon;
 /// Flies the body along its forward axis: airspeed from flapping, gliding and diving, lift from the Animator's wing curve,
 /// sink from glide ratio, load and stalls, plus wind drift, ridge updrafts and the landing approach.
 /// </summary>
-internal sealed partial class DragonFlightModel
+internal sealed class DragonFlightModel
 {
     /// <summary>
     /// Speeds are in units per second before skill and level scaling. The sprint target adds

@@ -15,7 +15,7 @@ namespace Dragonlands.Dragon;
 /// An order of -900 runs this LateUpdate ahead of components with the default order of 0.
 /// </summary>
 [DefaultExecutionOrder(-900)]
-internal partial class DragonHeadAim : MonoBehaviour
+internal class DragonHeadAim : MonoBehaviour
 {
     /// <summary>
     /// Bones posed together; PoseChain gives the last entry a final correction so the aim axis

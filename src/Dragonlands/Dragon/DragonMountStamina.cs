@@ -12,7 +12,7 @@ namespace Dragonlands.Dragon;
 
 /// Stamina rules for a dragon mount: a skill-scaled charge per wing beat, drains for sprinting and
 /// hovering, a regen from ridge lift while gliding, and the fire and breath-hit costs.
-internal sealed partial class DragonMountStamina
+internal sealed class DragonMountStamina
 {
     internal bool FlapExhausted { get; private set; }
 

@@ -16,7 +16,7 @@ namespace Dragonlands.Dragon;
 /// LateUpdate. Each side runs from its anchor, through the side's rein guides if the mount has them, to
 /// the hand; the two hands are joined by a sagging segment.
 [UnityEngine.DefaultExecutionOrder(10000)]
-internal partial class DragonReinsLine : MonoBehaviour
+internal class DragonReinsLine : MonoBehaviour
 {
     private Transform _anchorL, _anchorR;           // rein endpoints on the dragon
     private RiderGrip _handL, _handR;               // the grips the reins run to

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Dragonlands.Dragon;
 
 [DefaultExecutionOrder(10000)]
-internal partial class DragonRideControl : MonoBehaviour
+internal class DragonRideControl : MonoBehaviour
 {
     private static readonly int s_flyingKey = StringExtensionMethods.GetStableHashCode("M2Dragon_Flying");
     private static readonly Dictionary<Character, DragonRideControl> s_byCharacter = new();

@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Dragonlands.Dragon;
 
-internal sealed partial class DragonTakeoffLanding
+internal sealed class DragonTakeoffLanding
 {
     /// <summary>
     /// A predicted altitude at or below this starts the flare whatever the sink rate.

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Dragonlands.Dragon;
 
-internal sealed partial class DragonWildFlight(Transform transform, Character character, MonsterAI ai,
+internal sealed class DragonWildFlight(Transform transform, Character character, MonsterAI ai,
     DragonGroundProbe probe, DragonLevelScaling level, DragonFlightModel flight, DragonTakeoffLanding landing,
     DragonFlapInput flap)
 {

@@ -11,7 +11,7 @@ namespace Dragonlands.Dragon;
 /// Opens the fire window when a fire state is entered and closes it when the state transitions to a
 /// state that is not a fire state, or when the state is exited.
 /// </summary>
-internal partial class FireBreathStateBehaviour : StateMachineBehaviour
+internal class FireBreathStateBehaviour : StateMachineBehaviour
 {
     private static readonly int s_attackAbortHash = Animator.StringToHash("attack_abort");
 

@@ -7,6 +7,8 @@ namespace SeldaTra.Assets;
 
 internal static partial class AssetLookup
 {
+    public static T Find<T>(string name) where T : Object => Find(typeof(T), name) as T;
+
     public static Object Find(System.Type type, string name)
     {
         // VanillaAssets is asked first; the index of loaded objects only when it returns null.

@@ -3,11 +3,6 @@ using UnityEngine;
 
 namespace SeldaTra.Assets;
 
-internal static partial class AssetLookup
-{
-    public static T Find<T>(string name) where T : Object => Find(typeof(T), name) as T;
-}
-
 /// <summary>
 /// The game's own assets, found by name through its catalog of asset paths and ids.
 /// </summary>
