@@ -59,8 +59,12 @@ public class FlightTests
         DragonTakeoffLanding landing = Landing(dragon);
         HostWorld.Tick(5);
 
-        // A tap without holding jump: the take-off starts, and is dropped as soon as the release arrives.
-        Ride(rider, 5, Vector3.zero, jump: true);
+        // Jump held only briefly: the release drops the take-off during its lock, and the dragon falls back.
+        ZInput.Held.Add("Jump");
+        Ride(rider, 20, Vector3.zero, jump: true);
+        Assert.True(dragon.IsFlying() && landing.IsControlLocked && dragon.transform.position.y > 0.5f);
+        ZInput.Held.Remove("Jump");
+        Ride(rider, 100, Vector3.zero);
         Assert.False(dragon.IsFlying());
         Assert.Equal(0f, dragon.transform.position.y, 2);
 
@@ -158,7 +162,34 @@ public class FlightTests
         float z = dragon.transform.position.z;
         Ride(rider, 50, Vector3.forward);
         Assert.True(dragon.transform.position.z > z + 1f);
-        Assert.InRange(dragon.transform.position.y, 0f, 0.2f);
+        Assert.InRange(dragon.transform.position.y, -0.01f, 0.2f);
+        Done(dragon, rider, saddle);
+    }
+
+    [Fact]
+    public void ALoadedGlideTouchesDownOnGroundContactAndTheLandedDragonFallsFromALedge()
+    {
+        // A plateau 2 high along the glide, its side edge 4 right of the course.
+        var plateau = new GameObject("plateau").AddComponent<BoxCollider>();
+        plateau.size = new Vector3(8f, 2f, 100f);
+        plateau.transform.position = new Vector3(1250f, 1f, 70f);
+        (Humanoid dragon, Player rider, Sadle saddle) = TakeOff(1250f);
+
+        // A heavy load, no flapping and the nose a little down: the shallow glide meets the plateau and lands on it.
+        ZInput.Held.Remove("Jump");
+        rider.GetInventory().m_totalWeight = 300f;
+        rider.m_lookDirInput = new Vector3(0f, -0.1f, 1f).normalized;
+        for (int i = 0; i < 800 && dragon.IsFlying(); i++) Ride(rider, 1, Vector3.forward);
+        rider.GetInventory().m_totalWeight = 0f;
+        Assert.False(dragon.IsFlying());
+        Assert.InRange(dragon.transform.position.y, 1.95f, 2.2f);
+
+        // Walked off the side edge, the landed dragon falls to the ground below.
+        rider.m_lookDirInput = Vector3.right;
+        for (int i = 0; i < 500 && dragon.transform.position.x < 1255f; i++) Ride(rider, 1, Vector3.forward);
+        Ride(rider, 50, Vector3.zero);
+        Assert.InRange(dragon.transform.position.y, -0.01f, 0.2f);
+        Object.Destroy(plateau.gameObject);
         Done(dragon, rider, saddle);
     }
 

@@ -80,14 +80,14 @@ public class Character : MonoBehaviour
         UpdateMotion(Time.fixedDeltaTime);
     }
 
-    /// <summary>The host's collision contact, plainly: a character that is not flying and reaches the
-    /// ground under it (another object's collider) stands on it and stops falling.</summary>
+    /// <summary>The host's collision contact, plainly: a character that reaches the ground under it
+    /// (another object's collider) stands on it and stops falling, flying or not.</summary>
     private void UpdateGroundContact(float dt)
     {
         float ground = float.NegativeInfinity;
         foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up, Vector3.down, 1.2f))
             if (hit.collider.transform.root != transform.root) ground = Mathf.Max(ground, hit.point.y);
-        bool contact = !m_flying && transform.position.y <= ground + 0.2f;
+        bool contact = transform.position.y <= ground + 0.2f;
         m_lastGroundTouch = contact ? 0f : m_lastGroundTouch + dt;
         if (!contact) return;
         transform.position = new Vector3(transform.position.x, Mathf.Max(transform.position.y, ground), transform.position.z);
@@ -136,6 +136,7 @@ public class Character : MonoBehaviour
         Vector3 move = m_moveDir;
         move.y = 0f;
         m_currentVel = Vector3.Lerp(m_currentVel, move * (m_run ? m_runSpeed : m_speed), Mathf.Clamp01(dt * m_acceleration * 10f));
+        if (m_body != null) m_body.useGravity = true;
         if (m_body != null) m_body.linearVelocity = new Vector3(m_currentVel.x, m_body.linearVelocity.y, m_currentVel.z);
         m_maxAirAltitude = IsOnGround() ? transform.position.y : Mathf.Max(m_maxAirAltitude, transform.position.y);
         UpdateRotation(m_turnSpeed, dt);
@@ -226,7 +227,7 @@ public class Character : MonoBehaviour
     public virtual bool IsDead() => m_dead;
     public bool IsFlying() => m_flying;
     public bool IsSwimming() => m_swimming;
-    public bool IsOnGround() => m_lastGroundTouch < 0.2f && !m_flying;
+    public bool IsOnGround() => m_lastGroundTouch < 0.2f;
     public bool IsTamed() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed;
     public void SetTamed(bool tamed)
     {
