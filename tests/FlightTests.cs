@@ -249,17 +249,26 @@ public class FlightTests
         Humanoid falling = HostWorld.SpawnDragon(new Vector3(2500f, 50f, 0f), tamed: true);
         HostWorld.Tick(20);
         Assert.All(Field<bool[]>(falling.GetComponentInChildren<DragonGroundIK>(), "_planted"), Assert.False);
-        Assert.Equal(new Vector3(0f, -1f, 0f), Utils.FindChild(falling.transform, "FrontLeftFoot").localPosition);
+        Assert.Equal(new Vector3(0f, -0.9f, -0.5f), Utils.FindChild(falling.transform, "FrontLeftFoot").localPosition);
         Assert.Equal(1000f, Field<DragonGroundProbe>(falling.GetComponent<DragonRideControl>(), "_probe").GetAltitude());
         Object.Destroy(falling.gameObject);
 
-        // On the ground the Idle curves plant each foot on the ground under its limb.
-        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1400f, 0f, 0f), tamed: true);
+        // Standing on a slab 0.1 high, the front feet over a step 0.12 higher, the back feet over a dip down
+        // to the ground: the Idle curves plant each foot its offset (0.1 at the size 0.8) over the ground under it.
+        var slab = new GameObject("slab").AddComponent<BoxCollider>();
+        slab.size = new Vector3(6f, 0.1f, 1.6f);
+        slab.transform.position = new Vector3(1400f, 0.05f, 0f);
+        var step = new GameObject("step").AddComponent<BoxCollider>();
+        step.size = new Vector3(6f, 0.22f, 3f);
+        step.transform.position = new Vector3(1400f, 0.11f, 2.3f);
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1400f, 0.1f, 0f), tamed: true);
         var ik = dragon.GetComponentInChildren<DragonGroundIK>();
         HostWorld.Tick(20);
         Assert.All(Field<bool[]>(ik, "_planted"), Assert.True);
         foreach (string limb in new[] { "FrontLeft", "FrontRight", "BackLeft", "BackRight" })
-            Assert.InRange(Utils.FindChild(dragon.transform, limb + "Foot").position.y, -0.05f, 0.1f);
+            Assert.Equal(limb.StartsWith("Front") ? 0.3f : 0.08f, Utils.FindChild(dragon.transform, limb + "Foot").position.y, 0.01f);
+        Object.Destroy(slab.gameObject);
+        Object.Destroy(step.gameObject);
 
         // Ridden toward a wall, the head stops the dragon short of it.
         var wall = new GameObject("wall").AddComponent<BoxCollider>();

@@ -81,9 +81,10 @@ public static class DragonPrefabLayout
         {
             var at = new Vector3(i % 2 == 0 ? -1f : 1f, 2f, i < 2 ? 1.5f : -1.5f);
             upper[i] = Child(visual, limbs[i] + "Upper", at);
-            lower[i] = Child(upper[i], limbs[i] + "Lower", new Vector3(0f, -1f, 0f));
-            tip[i] = Child(lower[i], limbs[i] + "Foot", new Vector3(0f, -1f, 0f));
-            probe[i] = Child(visual, limbs[i] + "Probe", new Vector3(at.x, 0.5f, at.z));
+            // The knee bent forward, the foot (its ankle, the foot offset over the sole) under the hip, the probe at the foot.
+            lower[i] = Child(upper[i], limbs[i] + "Lower", new Vector3(0f, -1f, 0.5f));
+            tip[i] = Child(lower[i], limbs[i] + "Foot", new Vector3(0f, -0.9f, -0.5f));
+            probe[i] = Child(tip[i], limbs[i] + "Probe", Vector3.zero);
         }
         var ik = visual.gameObject.AddComponent<DragonGroundIK>();
         Set(ik, "characterRoot", go.transform);
