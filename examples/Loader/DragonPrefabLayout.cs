@@ -148,7 +148,8 @@ public static class DragonPrefabLayout
         {
             animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f, new AnimationEvent { functionName = "BiteVoice", time = 0.3f }) },
             parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br", "LiftCurve" }
-                .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray(),
+                .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float })
+                .Append(new AnimatorControllerParameter { name = "flying", type = AnimatorControllerParameterType.Bool }).ToArray(),
             defaultState = "Idle"
         };
         controller.triggers["fly_takeoff"] = "Takeoff";
@@ -156,6 +157,9 @@ public static class DragonPrefabLayout
         controller.exits["Takeoff"] = "Flap";
         controller.exits["Flap"] = "Flap";
         controller.exits["Land"] = "Idle";
+        // Out of the flight states once the flying flag drops (a dropped take-off).
+        controller.transitions.Add(("Takeoff", "!flying", "Idle", 0.2f));
+        controller.transitions.Add(("Flap", "!flying", "Idle", 0.2f));
         controller.states["Idle"] = (idle, null, 1f);
         controller.states["Flap"] = (flap, null, 1f);
         controller.states["Land"] = (land, null, 1f);

@@ -77,7 +77,8 @@ namespace UnityEngine
         public string defaultState;
         public readonly Dictionary<string, string> triggers = new Dictionary<string, string>();
         public readonly Dictionary<string, string> exits = new Dictionary<string, string>();
-        /// <summary>Stand-in setup: from state (null = any state) → to state, on a trigger (null = at the end of the clip), cross-faded.</summary>
+        /// <summary>Stand-in setup: from state (null = any state) → to state, on a trigger (null = at the end of the clip,
+        /// "!name" = while the bool name is false), cross-faded.</summary>
         public readonly List<(string from, string trigger, string to, float duration)> transitions =
             new List<(string, string, string, float)>();
     }
@@ -216,14 +217,15 @@ namespace UnityEngine
             if (_transitionLeft <= 0f) Play(_next);
         }
 
-        // The first transition out of the state whose trigger is set (and then consumed) or whose clip has ended.
+        // The first transition out of the state whose trigger is set (and then consumed), whose bool is false, or whose clip has ended.
         private void Transition()
         {
             foreach (var t in runtimeAnimatorController.transitions)
             {
                 if ((t.from != null && t.from != _state) || t.to == _state) continue;
-                if (t.trigger == null ? _current.normalizedTime < 1f : !GetBool(t.trigger)) continue;
-                if (t.trigger != null) ResetTrigger(t.trigger);
+                bool ifNot = t.trigger != null && t.trigger.StartsWith("!");
+                if (t.trigger == null ? _current.normalizedTime < 1f : GetBool(ifNot ? t.trigger.Substring(1) : t.trigger) == ifNot) continue;
+                if (t.trigger != null && !ifNot) ResetTrigger(t.trigger);
                 CrossFadeInFixedTime(t.to, t.duration);
                 return;
             }
