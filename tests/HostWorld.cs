@@ -1,7 +1,7 @@
 using System.IO;
 using BepInEx;
 using Dragonlands;
-using Loader;
+using DragonBundle;
 using UnityEngine;
 using Xunit;
 

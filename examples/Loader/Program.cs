@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using DragonBundle;
 using Dragonlands;
 using HarmonyLib;
 using UnityEngine;

@@ -2,8 +2,10 @@
 // registry serves it): the creature's prefab, loaded from the bundle by name, is added to each
 // ZNetScene as it wakes, and a spawn entry with the set values to each SpawnSystem as it wakes
 // (Harmony prefixes on both Awake methods, so the scene indexes the prefab and the spawn lists
-// hold the entry before other mods' postfixes run). Configuration and taming food are held as given.
+// hold the entry before other mods' postfixes run). The taming food (item names, comma-separated) is looked
+// up in each ObjectDB as it wakes and given to the creature's AI as the items it eats. Configuration is held as given.
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -42,6 +44,7 @@ namespace CreatureManager
                 var harmony = new Harmony("CreatureManager");
                 harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.Awake)), prefix: new HarmonyMethod(typeof(Creature), nameof(AddToScene)));
                 harmony.Patch(AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.Awake)), prefix: new HarmonyMethod(typeof(Creature), nameof(AddToSpawnSystem)));
+                harmony.Patch(AccessTools.Method(typeof(ObjectDB), nameof(ObjectDB.Awake)), postfix: new HarmonyMethod(typeof(Creature), nameof(SetFood)));
             }
             s_registered.Add(this);
         }
@@ -50,6 +53,17 @@ namespace CreatureManager
         {
             foreach (Creature creature in s_registered)
                 if (!__instance.m_prefabs.Contains(creature.Prefab)) __instance.m_prefabs.Add(creature.Prefab);
+        }
+
+        private static void SetFood(ObjectDB __instance)
+        {
+            foreach (Creature creature in s_registered)
+            {
+                MonsterAI ai = creature.Prefab.GetComponent<MonsterAI>();
+                if (ai == null || string.IsNullOrEmpty(creature.FoodItems)) continue;
+                ai.m_consumeItems = creature.FoodItems.Split(',').Select(name => __instance.GetItemPrefab(name.Trim())?.GetComponent<ItemDrop>())
+                    .Where(item => item != null).ToList();
+            }
         }
 
         // One spawn list for all creatures, built when the first SpawnSystem wakes.

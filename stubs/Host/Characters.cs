@@ -65,6 +65,7 @@ public class Character : MonoBehaviour
         m_baseAI = GetComponent<BaseAI>();
         Transform visual = transform.Find("Visual");
         m_visual = visual != null ? visual.gameObject : null;
+        SetLookDir(transform.forward); // looks where it was spawned facing
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_nview.Register<Vector3>("RPC_Stagger", RPC_Stagger);
@@ -228,6 +229,7 @@ public class Character : MonoBehaviour
     public bool IsFlying() => m_flying;
     public bool IsSwimming() => m_swimming;
     public bool IsOnGround() => m_lastGroundTouch < 0.2f;
+    public void ResetGroundContact() => m_lastGroundTouch = 1f;
     public bool IsTamed() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed;
     public void SetTamed(bool tamed)
     {
@@ -281,6 +283,13 @@ public class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    /// <summary>A spawned creature gets its default items, as the host gives them.</summary>
+    public virtual void Start()
+    {
+        foreach (GameObject item in m_defaultItems)
+            m_inventory.AddItem(item.GetComponent<ItemDrop>().m_itemData.Clone());
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -364,7 +373,6 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
     public Ship GetControlledShip() => m_doodadController?.GetControlledComponent() as Ship;
     public bool InPlaceMode() => m_placeMode;
-    public void ResetGroundContact() { }
 
     public void SetDoodadController(IDoodadController controller) => m_doodadController = controller;
 
@@ -526,7 +534,6 @@ public class MonsterAI : BaseAI
     public float m_consumeRange = 2f;
     public float m_consumeSearchRange = 5f;
     public float m_consumeSearchInterval = 10f;
-    public float m_attackRange = 3f;
     public float m_minAttackInterval;
 
     /// <summary>The owner's AI each physics frame: with a target in range, attack it.</summary>
@@ -544,7 +551,20 @@ public class MonsterAI : BaseAI
     {
         if (m_character == null || m_character.IsDead()) return;
         if (m_targetCreature == null) { if (m_randomFly) RandomFly(dt); return; }
-        if (Vector3.Distance(m_targetCreature.transform.position, transform.position) <= m_attackRange) DoAttack(m_targetCreature, false);
+        float distance = Vector3.Distance(m_targetCreature.transform.position, transform.position);
+        ItemDrop.ItemData weapon = SelectBestAttack(m_character as Humanoid, distance);
+        if (weapon != null && distance <= weapon.m_shared.m_aiAttackRange) DoAttack(m_targetCreature, false);
+    }
+
+    /// <summary>The AI's weapon, plainly: the first of the creature's weapons whose AI attack range reaches the
+    /// target is equipped; while an attack runs, or when none reaches, the current one stays.</summary>
+    private ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float distance)
+    {
+        if (humanoid == null || humanoid.InAttack()) return humanoid?.GetCurrentWeapon();
+        ItemDrop.ItemData weapon = humanoid.GetInventory().GetAllItems().FirstOrDefault(i => i.IsWeapon()
+            && distance <= i.m_shared.m_aiAttackRange && distance >= i.m_shared.m_aiAttackRangeMin);
+        if (weapon != null) humanoid.EquipItem(weapon);
+        return humanoid.GetCurrentWeapon();
     }
 
     /// <summary>An idle flier takes off after m_groundDuration and lands after m_airDuration; in the air it heads for
@@ -688,7 +708,7 @@ public class Sadle : MonoBehaviour, IDoodadController
             m_monsterAI?.StopMoving();
             return true;
         }
-        if (m_speed == Speed.Turn) m_monsterAI?.LookTowards(m_controlDir);
+        if (m_speed == Speed.Turn) { m_monsterAI?.StopMoving(); m_monsterAI?.LookTowards(m_controlDir); } // stands and turns
         else m_monsterAI?.MoveTowards(m_controlDir, m_speed == Speed.Run && HaveStamina()); // an exhausted mount walks
         return true;
     }

@@ -5,11 +5,12 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+[Serializable]
 public class Attack
 {
     public string m_attackAnimation = "";
-    public Humanoid m_character;
-    public ItemDrop.ItemData m_weapon;
+    [NonSerialized] public Humanoid m_character;
+    [NonSerialized] public ItemDrop.ItemData m_weapon;
     public bool m_loopingAttack;
     public float m_attackRange = 2f;
     public float m_attackAngle = 90f;

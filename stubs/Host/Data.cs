@@ -168,17 +168,21 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    [Serializable]
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public float m_lastAttackTime;
 
+        public ItemData Clone() => (ItemData)MemberwiseClone();
+
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow
             || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Torch;
 
         public enum ItemType { None = 0, OneHandedWeapon = 3, Bow = 4, Shield = 5, TwoHandedWeapon = 14, Torch = 15, Tool = 19 }
 
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";

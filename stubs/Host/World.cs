@@ -8,10 +8,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
+[System.Serializable]
 public class EffectList
 {
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
+    [System.Serializable]
     public class EffectData
     {
         public GameObject m_prefab;

@@ -102,11 +102,14 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private Dictionary<int, float> _floats = new Dictionary<int, float>();
-        private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
-        private string _state, _next;
-        private AnimatorStateInfo _current, _nextInfo;
-        private float _transitionLeft;
+        // Runtime state: a clone starts from the controller's defaults.
+        [NonSerialized] private Dictionary<int, float> _floats = new Dictionary<int, float>();
+        [NonSerialized] private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        [NonSerialized] private string _state, _next;
+        [NonSerialized] private AnimatorStateInfo _current, _nextInfo;
+        [NonSerialized] private float _transitionLeft;
+        // Each animator's own copies of its controller's state behaviours, as Unity makes them.
+        [NonSerialized] private Dictionary<string, StateMachineBehaviour[]> _behaviours;
 
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
@@ -122,15 +125,6 @@ namespace UnityEngine
                 foreach (char c in name ?? "") hash = (hash ^ c) * 16777619;
                 return (int)hash;
             }
-        }
-
-        /// <summary>A copy keeps its own parameters, as each Animator instance does.</summary>
-        internal override Object CloneObject()
-        {
-            var copy = (Animator)base.CloneObject();
-            copy._floats = new Dictionary<int, float>(_floats);
-            copy._bools = new Dictionary<int, bool>(_bools);
-            return copy;
         }
 
         public void SetFloat(int id, float value) => _floats[id] = value;
@@ -151,8 +145,17 @@ namespace UnityEngine
         public bool IsInTransition(int layerIndex) => _next != null;
 
         public StateMachineBehaviour[] GetBehaviours(int fullPathHash, int layerIndex) =>
-            runtimeAnimatorController?.states.Where(s => StringToHash(s.Key) == fullPathHash)
-                .SelectMany(s => s.Value.behaviours ?? new StateMachineBehaviour[0]).ToArray() ?? new StateMachineBehaviour[0];
+            runtimeAnimatorController?.states.Keys.Where(name => StringToHash("Base Layer." + name) == fullPathHash)
+                .SelectMany(Behaviours).ToArray() ?? new StateMachineBehaviour[0];
+
+        private StateMachineBehaviour[] Behaviours(string stateName)
+        {
+            _behaviours ??= new Dictionary<string, StateMachineBehaviour[]>();
+            if (!_behaviours.TryGetValue(stateName, out var own))
+                _behaviours[stateName] = own = runtimeAnimatorController.states.TryGetValue(stateName, out var state) && state.behaviours != null
+                    ? state.behaviours.Select(b => (StateMachineBehaviour)b.CloneObject()).ToArray() : new StateMachineBehaviour[0];
+            return own;
+        }
 
         public Transform GetBoneTransform(HumanBodyBones bone) => Utils.FindChild(transform, bone.ToString());
 
@@ -188,8 +191,8 @@ namespace UnityEngine
 
         private void Callbacks(string stateName, AnimatorStateInfo info, Action<StateMachineBehaviour, Animator, AnimatorStateInfo> call)
         {
-            if (runtimeAnimatorController != null && runtimeAnimatorController.states.TryGetValue(stateName, out var state))
-                foreach (var behaviour in state.behaviours ?? new StateMachineBehaviour[0]) call(behaviour, this, info);
+            if (runtimeAnimatorController != null)
+                foreach (var behaviour in Behaviours(stateName)) call(behaviour, this, info);
         }
 
         private void Update()

@@ -63,8 +63,13 @@ namespace UnityEngine
 
         internal virtual void OnDestroyInternal() => m_destroyed = true;
 
-        /// <summary>Copies a plain asset; GameObject and Component override this with a hierarchy clone.</summary>
-        internal virtual Object CloneObject() => (Object)MemberwiseCloneFresh();
+        /// <summary>Copies a plain engine asset whole; a script's object (a ScriptableObject, a state
+        /// behaviour) is a new instance with its serialized fields. GameObjects and components are cloned by hierarchy.</summary>
+        internal Object CloneObject()
+        {
+            if (!Serializer.IsEngine(GetType())) return Serializer.Clone(this);
+            return (Object)MemberwiseCloneFresh();
+        }
 
         private object MemberwiseCloneFresh()
         {
@@ -124,6 +129,9 @@ namespace UnityEngine
             Time.frameCount++;
             foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
             {
+                // Start runs once, before the behaviour's first update, as Unity runs it.
+                foreach (var behaviour in ActiveBehaviours())
+                    if (behaviour && behaviour.isActiveAndEnabled && !behaviour.m_started) { behaviour.m_started = true; behaviour.Send("Start"); }
                 foreach (var behaviour in ActiveBehaviours())
                     if (behaviour && behaviour.isActiveAndEnabled) behaviour.Send(message);
                 if (message == "FixedUpdate")
@@ -228,7 +236,7 @@ namespace UnityEngine
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject clone = CopyTree(source, map);
             foreach (var pair in map.ToArray())
-                if (pair.Value is Component copy && !(copy is Transform)) Remap(copy, map);
+                if (pair.Value is Component copy && !(copy is Transform)) Serializer.CopyFields(pair.Key, copy, typeof(Component), map);
             if (position.HasValue)
             {
                 clone.transform.SetParent(parent, false);
@@ -252,9 +260,9 @@ namespace UnityEngine
             foreach (var component in source._components.Skip(1))
             {
                 if (!component) continue;
-                var c = (Component)component.CloneObject();
+                // A new instance (its field initializers run); Serializer.CopyFields fills it once the whole tree is mapped.
+                var c = (Component)Activator.CreateInstance(component.GetType(), true);
                 c.m_gameObject = copy;
-                c.m_awoken = false;
                 copy._components.Add(c);
                 map[component] = c;
             }
@@ -264,31 +272,6 @@ namespace UnityEngine
                 childCopy.transform.SetParentRaw(ct);
             }
             return copy;
-        }
-
-        // References inside the copied hierarchy point at their copies, as Unity's Instantiate does.
-        private static void Remap(Component copy, Dictionary<object, object> map)
-        {
-            for (Type t = copy.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object value = f.GetValue(copy);
-                    if (value == null || f.IsInitOnly) continue;
-                    if (value is Object && map.TryGetValue(value, out object mapped)) f.SetValue(copy, mapped);
-                    else if (value is Array array && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
-                    {
-                        var fresh = (Array)array.Clone();
-                        for (int i = 0; i < fresh.Length; i++)
-                            if (fresh.GetValue(i) is object item && map.TryGetValue(item, out object m)) fresh.SetValue(m, i);
-                        f.SetValue(copy, fresh);
-                    }
-                    else if (value is IList list && f.FieldType.IsGenericType && typeof(Object).IsAssignableFrom(f.FieldType.GetGenericArguments()[0]))
-                    {
-                        var fresh = (IList)Activator.CreateInstance(f.FieldType);
-                        foreach (object item in list) fresh.Add(item != null && map.TryGetValue(item, out object m) ? m : item);
-                        f.SetValue(copy, fresh);
-                    }
-                }
         }
     }
 
@@ -311,19 +294,12 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 
-        internal override Object CloneObject()
-        {
-            var copy = (Component)base.CloneObject();
-            return copy;
-        }
-
         internal void RunAwake()
         {
             if (m_awoken) return;
             m_awoken = true;
             Send("Awake");
             if (this is Behaviour b && b.enabled) { Send("OnEnable"); }
-            if (this is Behaviour) Send("Start");
         }
 
         internal override void OnDestroyInternal()
@@ -359,7 +335,8 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
+        internal bool _enabled = true;
+        [NonSerialized] internal bool m_started;
         public bool enabled
         {
             get => _enabled;
@@ -390,6 +367,63 @@ namespace UnityEngine
     }
 
     public sealed class Coroutine { }
+
+    /// <summary>Unity's serialization rules, for a clone: a script's serialized fields (public or [SerializeField],
+    /// not [NonSerialized], readonly or static) and an engine type's whole state but its [NonSerialized] runtime
+    /// state. References into the copied hierarchy point at their copies, arrays and lists are new, and
+    /// [Serializable] classes are copied field by field; other classes are not serialized.</summary>
+    internal static class Serializer
+    {
+        internal static bool IsEngine(Type type) => type.Namespace != null && type.Namespace.StartsWith("UnityEngine");
+
+        internal static Object Clone(Object source)
+        {
+            var copy = (Object)Activator.CreateInstance(source.GetType(), true);
+            CopyFields(source, copy, typeof(Object), new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
+            copy.name = source.name;
+            return copy;
+        }
+
+        internal static void CopyFields(object source, object target, Type upTo, Dictionary<object, object> map)
+        {
+            for (Type t = source.GetType(); t != null && t != upTo; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsDefined(typeof(NonSerializedAttribute))) continue;
+                    if (!IsEngine(t) && (f.IsInitOnly || !f.IsPublic && !f.IsDefined(typeof(SerializeField)))) continue;
+                    if (Copy(f.GetValue(source), map, out object value)) f.SetValue(target, value);
+                }
+        }
+
+        private static bool Copy(object value, Dictionary<object, object> map, out object copy)
+        {
+            copy = value;
+            if (value == null || value is string) return true;
+            if (value is Object) { if (map.TryGetValue(value, out object mapped)) copy = mapped; return true; }
+            if (value is Array array)
+            {
+                var fresh = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                for (int i = 0; i < array.Length; i++)
+                    if (Copy(array.GetValue(i), map, out object item)) fresh.SetValue(item, i);
+                copy = fresh;
+                return true;
+            }
+            Type type = value.GetType();
+            if (type.IsValueType) return true;
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var fresh = (IList)Activator.CreateInstance(type);
+                foreach (object item in (IList)value) fresh.Add(Copy(item, map, out object c) ? c : null);
+                copy = fresh;
+                return true;
+            }
+            if (!IsEngine(type) && (!type.IsDefined(typeof(SerializableAttribute), false) || type.Assembly == typeof(object).Assembly)) return false;
+            copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
+                ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            CopyFields(value, copy, null, map);
+            return true;
+        }
+    }
 
     public class Transform : Component, IEnumerable
     {

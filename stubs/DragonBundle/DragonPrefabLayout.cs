@@ -1,5 +1,5 @@
-// The art bundle m2dragon is missing (a blank placeholder is embedded). This puts together the
-// layout that the bundle's assets carry: the dragon prefab's components, bones and animator, the
+// Stand-in for the missing art bundle m2dragon's content (the plug-in embeds a blank placeholder):
+// this puts together the layout that the bundle's assets carry: the dragon prefab's components, bones and animator, the
 // saddle item, the reins line and the breath effects. It adds what the bundle holds, nothing more.
 using System.Linq;
 using System.Reflection;
@@ -7,7 +7,7 @@ using Dragonlands.Dragon;
 using UnityEngine;
 using UnityEngine.Animations;
 
-namespace Loader;
+namespace DragonBundle;
 
 public static class DragonPrefabLayout
 {
