@@ -111,10 +111,9 @@ public class AttackTests
         dragon.GetComponent<Tameable>().m_saddle.OnUseStop(rider);
         Humanoid prey = Target(dragon.transform.position + new Vector3(-6f, 0f, 8f));
         var ai = dragon.GetComponent<MonsterAI>();
-        ai.SetTargetCreature(prey);
-        dragon.EquipItem(Weapon(dragon, DragonAttackTypes.Breath));
-        Assert.True(ai.DoAttack(prey, false));
-        HostWorld.Tick(50); // the dragon has turned to it
+        ai.SetTargetCreature(prey); // 10 m away: the breath is the first weapon that reaches
+        HostWorld.Tick(50); // the dragon breathes and has turned to it
+        Assert.Equal(DragonAttackTypes.Breath, dragon.m_currentAttack.m_attackAnimation);
         Vector3 bodyAxis = dragon.transform.position + dragon.transform.forward * 10f + Vector3.up; // its range and height, along the body
         Assert.True((head.AimTarget - bodyAxis).magnitude < 0.01f);
         ZDO zdo = dragon.GetComponent<ZNetView>().GetZDO();
@@ -185,17 +184,17 @@ public class AttackTests
     [Fact]
     public void WildDragonInTheAirAttacksOnlyWithItsAirBreath()
     {
-        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1900f, 20f, -1600f), tamed: false);
-        Humanoid prey = Target(new Vector3(1900f, 0f, -1575f));
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1900f, 8f, -1600f), tamed: false);
+        Humanoid prey = Target(new Vector3(1900f, 0f, -1583f));
         var ai = dragon.GetComponent<MonsterAI>();
-        ai.SetTargetCreature(prey);
-        ai.SetAlerted(true);
-        dragon.EquipItem(Weapon(dragon, DragonAttackTypes.Breath));
         HostWorld.Tick(1);
         dragon.m_flying = true; // aloft when the prey comes into view
+        ai.SetTargetCreature(prey);
+        HostWorld.Tick(1); // the AI takes the breath, which reaches the prey, and its attack is held back in flight
 
-        Assert.False(ai.DoAttack(prey, false)); // the AI's own attack is held back in flight
         Assert.False(dragon.InAttack());
+        Assert.False(ai.DoAttack(prey, false));
+        ai.SetAlerted(true);
         HostWorld.Tick(100); // the air pass starts the breath once aimed at the prey within 30 m
         Assert.Equal(DragonAttackTypes.Breath, dragon.m_currentAttack.m_attackAnimation);
         Assert.True(dragon.InAttack());

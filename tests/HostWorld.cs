@@ -64,8 +64,6 @@ internal static class HostWorld
         Start();
         Ground();
         var dragon = Object.Instantiate(Dragonlands.Dragon.DragonCreature.Prefab, at, Quaternion.identity).GetComponent<Humanoid>();
-        foreach (GameObject item in dragon.m_defaultItems)
-            dragon.GetInventory().AddItem(item.GetComponent<ItemDrop>().m_itemData);
         dragon.SetTamed(tamed);
         dragon.SetLevel(level);
         return dragon;
