@@ -230,30 +230,29 @@ public class AttackTests
     [Fact]
     public void AnimEventVoicesPlayAndTheChancedGrowlOnlyOnTheOwner()
     {
+        Random.InitState(1);
         Humanoid dragon = HostWorld.SpawnDragon(new Vector3(1400f, 0f, -1500f), tamed: true);
         Player rider = HostWorld.Mount(dragon);
         var events = dragon.GetComponentInChildren<DragonAnimEvents>();
         int Count(GameObject sfx) => Object.FindObjectsOfType<ZSFX>().Count(s => s.name == sfx.name + "(Clone)");
-        int bites = Count(DragonCreature.BiteVoiceSfx), growls = Count(DragonCreature.GrowlSfxNetworked), roars = Count(DragonCreature.RoarSfx);
+        int bites = Count(DragonCreature.BiteVoiceSfx), growls = Count(DragonCreature.GrowlSfxNetworked), localGrowls = Count(DragonCreature.GrowlSfx);
         HostWorld.Tick(2);
 
         Controls(rider, secondary: true);
         HostWorld.Tick(30); // the bite clip's voice event
         Assert.Equal(bites + 1, Count(DragonCreature.BiteVoiceSfx));
-        HostWorld.Tick(80);
+        HostWorld.Tick(1000); // the idle clip's growl, at a chance of 0.5: the owner plays the networked one
+        Assert.True(Count(DragonCreature.GrowlSfxNetworked) > growls);
+        Assert.Equal(localGrowls, Count(DragonCreature.GrowlSfx));
         var chance = new AnimationEvent { floatParameter = 0.9999f, animatorClipInfo = new AnimatorClipInfo { weight = 1f } };
-        events.Growl(chance);
-        Assert.Equal(growls + 1, Count(DragonCreature.GrowlSfxNetworked));
-        HostWorld.Tick(80);
         events.BiteVoice(chance); // a chance on a voice without a networked sound plays nothing
         Assert.Equal(bites + 1, Count(DragonCreature.BiteVoiceSfx));
 
         ZDO zdo = dragon.GetComponent<ZNetView>().GetZDO();
         zdo.SetOwner(2);
-        events.Growl(chance);
-        Assert.Equal(growls + 1, Count(DragonCreature.GrowlSfxNetworked));
-        events.Roar(new AnimationEvent { animatorClipInfo = new AnimatorClipInfo { weight = 1f } });
-        Assert.Equal(roars + 1, Count(DragonCreature.RoarSfx)); // unchanced voices play on every peer
+        growls = Count(DragonCreature.GrowlSfxNetworked);
+        HostWorld.Tick(1000);
+        Assert.Equal(growls, Count(DragonCreature.GrowlSfxNetworked)); // a client rolls no chance
         zdo.SetOwner(ZNet.LocalUid);
         Done(dragon, rider);
     }

@@ -135,6 +135,8 @@ public class FlightTests
     [Fact]
     public void CrouchBringsTheRiddenDragonDownThroughApproachRoundOutAndFlare()
     {
+        Random.InitState(1); // the take-off rolls a roaring landing
+        int roars = Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)");
         (Humanoid dragon, Player rider, Sadle saddle) = TakeOff(1200f);
         DragonTakeoffLanding landing = Landing(dragon);
         ZInput.Held.Remove("Jump");
@@ -151,6 +153,7 @@ public class FlightTests
             if (phases.Count == 0 || phases[^1] != landing.Phase) phases.Add(landing.Phase);
         }
         Assert.Equal(new[] { LandingPhase.Approach, LandingPhase.RoundOut, LandingPhase.Flare, LandingPhase.None }, phases);
+        Assert.Equal(roars + 1, Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)"));
         Assert.False(dragon.IsFlying());
         Assert.Equal(Sadle.Speed.Stop, saddle.m_speed);
         Assert.InRange(dragon.transform.position.y, 0f, 0.9f);

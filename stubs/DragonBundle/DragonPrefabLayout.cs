@@ -137,33 +137,45 @@ public static class DragonPrefabLayout
         var flap = Clip("Flap", 2.4f, new AnimationEvent { functionName = "WingFlap", time = 0.4f });
         var land = Clip("Land", 2f, new AnimationEvent { functionName = "Touchdown", time = 1.2f });
         var takeoff = Clip("Takeoff", 1.5f, new AnimationEvent { functionName = "TakeoffDone", time = 1.4f });
-        var idle = Clip("Idle", 2f);
+        // The roaring take-off and landing (the code's roar_takeoff and roar_land), and the idle's chanced growl.
+        var roarLand = Clip("Land_roar", 2f, new AnimationEvent { functionName = "Roar", time = 0.3f }, land.events[0]);
+        var roarTakeoff = Clip("Takeoff_roar", 1.5f, new AnimationEvent { functionName = "Roar", time = 0.2f }, takeoff.events[0]);
+        var idle = Clip("Idle", 2f, new AnimationEvent { functionName = "Growl", time = 1f, floatParameter = 0.5f });
         // The wing-beat lift of the three beats of Flap and the jump of Takeoff; the feet stand down in Idle.
         flap.curves["LiftCurve"] = new AnimationCurve(Enumerable.Range(0, 7).Select(k => new Keyframe(k * 0.4f, k % 2)).ToArray());
         takeoff.curves["LiftCurve"] = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.3f, 1f), new Keyframe(1.2f, 1f), new Keyframe(1.5f, 0.5f));
+        roarTakeoff.curves["LiftCurve"] = takeoff.curves["LiftCurve"];
         foreach (string ik in new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br" }) idle.curves[ik] = new AnimationCurve(new Keyframe(0f, 1f));
         var breath = Clip("Breath", 3f, FireEvents());
         var burst = Clip("FireBurst", 1.5f, FireEvents());
         var controller = new RuntimeAnimatorController
         {
-            animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f, new AnimationEvent { functionName = "BiteVoice", time = 0.3f }) },
+            animationClips = new[] { idle, Clip("Walk", 1f), flap, land, takeoff, breath, burst, Clip("Bite", 1f, new AnimationEvent { functionName = "BiteVoice", time = 0.3f }), roarLand, roarTakeoff },
             parameters = new[] { "ik_fl", "ik_fr", "ik_bl", "ik_br", "LiftCurve" }
                 .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float })
-                .Append(new AnimatorControllerParameter { name = "flying", type = AnimatorControllerParameterType.Bool }).ToArray(),
+                .Concat(new[] { "flying", "roar_takeoff", "roar_land" }.Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Bool })).ToArray(),
             defaultState = "Idle"
         };
         controller.triggers["fly_takeoff"] = "Takeoff";
         controller.triggers["fly_land"] = "Land";
         controller.exits["Takeoff"] = "Flap";
         controller.exits["Flap"] = "Flap";
+        controller.exits["Idle"] = "Idle";
         controller.exits["Land"] = "Idle";
+        controller.exits["Roar.Takeoff"] = "Flap";
+        controller.exits["Roar.Land"] = "Idle";
+        controller.transitions.Add(("Takeoff", "roar_takeoff", "Roar.Takeoff", 0f));
+        controller.transitions.Add(("Land", "roar_land", "Roar.Land", 0f));
         // Out of the flight states once the flying flag drops (a dropped take-off).
         controller.transitions.Add(("Takeoff", "!flying", "Idle", 0.2f));
+        controller.transitions.Add(("Roar.Takeoff", "!flying", "Idle", 0.2f));
         controller.transitions.Add(("Flap", "!flying", "Idle", 0.2f));
         controller.states["Idle"] = (idle, null, 1f);
         controller.states["Flap"] = (flap, null, 1f);
         controller.states["Land"] = (land, null, 1f);
         controller.states["Takeoff"] = (takeoff, null, 1f);
+        controller.states["Roar.Takeoff"] = (roarTakeoff, null, 1f);
+        controller.states["Roar.Land"] = (roarLand, null, 1f);
         controller.states["cold breath"] = (breath, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
         controller.states["fire_burst"] = (burst, new StateMachineBehaviour[] { new FireBreathStateBehaviour() }, 1f);
         controller.states["bite"] = (controller.animationClips[7], null, 1f);

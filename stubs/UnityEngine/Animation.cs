@@ -69,7 +69,7 @@ namespace UnityEngine
     {
         public AnimationClip[] animationClips = new AnimationClip[0];
         public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
-        /// <summary>Stand-in setup: state name → (clip, behaviours, speed).</summary>
+        /// <summary>Stand-in setup: state name (a sub-state machine's state as "Machine.State") → (clip, behaviours, speed).</summary>
         public readonly Dictionary<string, (AnimationClip clip, StateMachineBehaviour[] behaviours, float speed)> states =
             new Dictionary<string, (AnimationClip, StateMachineBehaviour[], float)>();
         /// <summary>Stand-in setup: the state entered first, a trigger's name → the state it enters at once,
@@ -185,7 +185,7 @@ namespace UnityEngine
                 stateSpeed = state.speed;
                 length = state.clip != null ? state.clip.length : 1f;
             }
-            return new AnimatorStateInfo { shortNameHash = StringToHash(stateName), fullPathHash = StringToHash("Base Layer." + stateName),
+            return new AnimatorStateInfo { shortNameHash = StringToHash(stateName.Substring(stateName.LastIndexOf('.') + 1)), fullPathHash = StringToHash("Base Layer." + stateName),
                 speed = stateSpeed, speedMultiplier = 1f, length = length };
         }
 
@@ -220,7 +220,8 @@ namespace UnityEngine
             if (_transitionLeft <= 0f) Play(_next);
         }
 
-        // The first transition out of the state whose trigger is set (and then consumed), whose bool is false, or whose clip has ended.
+        // The first transition out of the state whose trigger is set (and then consumed), whose bool is set (or is false,
+        // for "!name"), or whose clip has ended.
         private void Transition()
         {
             foreach (var t in runtimeAnimatorController.transitions)
@@ -228,7 +229,8 @@ namespace UnityEngine
                 if ((t.from != null && t.from != _state) || t.to == _state) continue;
                 bool ifNot = t.trigger != null && t.trigger.StartsWith("!");
                 if (t.trigger == null ? _current.normalizedTime < 1f : GetBool(ifNot ? t.trigger.Substring(1) : t.trigger) == ifNot) continue;
-                if (t.trigger != null && !ifNot) ResetTrigger(t.trigger);
+                if (t.trigger != null && !ifNot && !parameters.Any(p => p.name == t.trigger && p.type == AnimatorControllerParameterType.Bool))
+                    ResetTrigger(t.trigger);
                 CrossFadeInFixedTime(t.to, t.duration);
                 return;
             }
