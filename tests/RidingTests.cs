@@ -36,6 +36,7 @@ public class RidingTests
     public void RiderInputWalksAndRunsTheDragonAtItsStarSpeedOnly()
     {
         Humanoid dragon = HostWorld.SpawnDragon(new Vector3(200f, 0f, 0f), tamed: true, level: 2);
+        Humanoid second = HostWorld.SpawnDragon(new Vector3(200f, 0f, 30f), tamed: true); // spawned later, not ridden
         Player rider = HostWorld.Mount(dragon);
         rider.m_lookDirInput = Vector3.right;
 
@@ -43,6 +44,8 @@ public class RidingTests
         HostWorld.Tick(60);
         Assert.Equal(2f * 1.075f, dragon.m_currentVel.magnitude, 0.05f);
         Assert.True(dragon.transform.position.x > 202f);
+        Assert.True((second.transform.position - new Vector3(200f, 0f, 30f)).magnitude < 0.05f); // only the ridden one answers
+        Assert.Equal((0.9f, 0.8f), (dragon.transform.Find("Visual").localScale.x, second.transform.Find("Visual").localScale.x)); // sized by their stars
         Assert.Equal(Vector3.Dot(dragon.m_currentVel, dragon.transform.forward) / 1.075f, Forward(dragon), 0.01f);
         Assert.Equal(0f, Forward(rider));
 
@@ -69,6 +72,7 @@ public class RidingTests
         dragon.GetComponent<Tameable>().m_saddle.OnUseStop(rider);
         Object.Destroy(other);
         Object.Destroy(dragon.gameObject);
+        Object.Destroy(second.gameObject);
     }
 
     [Fact]
@@ -85,6 +89,7 @@ public class RidingTests
         HostWorld.Tick(60);
         Assert.Equal(0f, saddle.GetStamina());
         Assert.Equal(2f, dragon.m_currentVel.magnitude, 0.05f);
+        Assert.Equal(1f, dragon.transform.Find("Visual").localScale.x);
 
         Input(rider, Vector3.back);
         HostWorld.Tick(50);
