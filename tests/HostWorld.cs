@@ -41,7 +41,13 @@ internal static class HostWorld
             }
             new GameObject("_ZNet").AddComponent<ZNet>();
             sceneObject.SetActive(true);
-            s_db = new GameObject("_GameMain").AddComponent<ObjectDB>();
+            var main = new GameObject("_GameMain");
+            main.SetActive(false);
+            s_db = main.AddComponent<ObjectDB>();
+            GameObject meat = Host(prefabs.transform, "LoxMeat");
+            meat.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_loxmeat";
+            s_db.m_items.Add(meat);
+            main.SetActive(true);
             Spawns = new GameObject("_SpawnSystem").AddComponent<SpawnSystem>();
         }
         ZNetScene.instance = s_scene;

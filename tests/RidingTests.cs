@@ -145,6 +145,22 @@ public class RidingTests
         Object.Destroy(dragon.gameObject);
     }
 
+    [Fact]
+    public void ARiddenStandingDragonEatsItsFoodInReachOnly()
+    {
+        Humanoid dragon = HostWorld.SpawnDragon(new Vector3(900f, 0f, 0f), tamed: true);
+        Player rider = HostWorld.Mount(dragon);
+        GameObject Meat(Vector3 at) => Object.Instantiate(ObjectDB.instance.GetItemPrefab("LoxMeat"), at, Quaternion.identity);
+        GameObject near = Meat(new Vector3(901f, 0f, 1f)), far = Meat(new Vector3(900f, 0f, 4f)); // the AI would search 5 m
+        HostWorld.Tick(5);
+        Assert.False(near);
+        Assert.True(far);
+
+        dragon.GetComponent<Tameable>().m_saddle.OnUseStop(rider);
+        Object.Destroy(far);
+        Object.Destroy(dragon.gameObject);
+    }
+
     private static Destructible Bush(Vector3 at)
     {
         var bush = new GameObject("Bush");
