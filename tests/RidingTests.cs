@@ -52,6 +52,11 @@ public class RidingTests
         Input(rider, Vector3.forward, run: true);
         HostWorld.Tick(60);
         Assert.Equal(4f * 1.075f, dragon.m_currentVel.magnitude, 0.05f);
+        rider.m_lookDirInput = Vector3.forward; // a sideways key stops the run and turns it in place toward the view
+        Input(rider, Vector3.right);
+        HostWorld.Tick(60);
+        Assert.Equal(0f, dragon.m_currentVel.magnitude, 0.05f);
+        Assert.True(Vector3.Angle(Vector3.forward, dragon.transform.forward) < 1f);
 
         Input(rider, Vector3.back);
         HostWorld.Tick(60);
