@@ -61,8 +61,9 @@ namespace CreatureManager
             {
                 MonsterAI ai = creature.Prefab.GetComponent<MonsterAI>();
                 if (ai == null || string.IsNullOrEmpty(creature.FoodItems)) continue;
-                ai.m_consumeItems = creature.FoodItems.Split(',').Select(name => __instance.GetItemPrefab(name.Trim())?.GetComponent<ItemDrop>())
+                List<ItemDrop> food = creature.FoodItems.Split(',').Select(name => __instance.GetItemPrefab(name.Trim())?.GetComponent<ItemDrop>())
                     .Where(item => item != null).ToList();
+                if (food.Count > 0) ai.m_consumeItems = food; // an object database without these items leaves the list
             }
         }
 
