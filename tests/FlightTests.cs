@@ -58,6 +58,7 @@ public class FlightTests
         Sadle saddle = dragon.GetComponent<Tameable>().m_saddle;
         DragonTakeoffLanding landing = Landing(dragon);
         HostWorld.Tick(5);
+        Random.InitState(55); // the idle growl stays silent and the second take-off rolls a roar
 
         // Jump held only briefly: the release drops the take-off during its lock, and the dragon falls back.
         ZInput.Held.Add("Jump");
@@ -68,11 +69,13 @@ public class FlightTests
         Assert.False(dragon.IsFlying());
         Assert.Equal(0f, dragon.transform.position.y, 2);
 
+        int roars = Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)");
         ZInput.Held.Add("Jump");
         Ride(rider, 1, Vector3.zero, jump: true);
         Assert.True(dragon.IsFlying() && landing.IsControlLocked && landing.InTakeoff);
         Assert.Equal(Sadle.Speed.Walk, saddle.m_speed);
         Ride(rider, 40, Vector3.zero);
+        Assert.Equal(roars + 1, Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)"));
         // The hold climbs on the take-off clip's lift while the controls stay locked.
         Assert.True(landing.IsControlLocked);
         Assert.InRange(dragon.transform.position.y, 3f, 6f);
@@ -135,9 +138,9 @@ public class FlightTests
     [Fact]
     public void CrouchBringsTheRiddenDragonDownThroughApproachRoundOutAndFlare()
     {
-        Random.InitState(1); // the take-off rolls a roaring landing
-        int roars = Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)");
+        Random.InitState(5); // the flare rolls a roaring landing
         (Humanoid dragon, Player rider, Sadle saddle) = TakeOff(1200f);
+        int roars = Object.FindObjectsOfType<ZSFX>().Count(s => s.name == DragonCreature.RoarSfx.name + "(Clone)");
         DragonTakeoffLanding landing = Landing(dragon);
         ZInput.Held.Remove("Jump");
         Ride(rider, 50, Vector3.forward);

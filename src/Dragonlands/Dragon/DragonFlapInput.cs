@@ -63,7 +63,7 @@ namespace Dragonlands.Dragon
                     if (clips[i] != null && clips[i].name == FlapClipName) return clips[i].length / FlapClipBeats;
             }
             Plugin.Log.LogWarning("DragonFlapInput: Clip 'Flap' fehlt im Animator, Schlagdauer geschaetzt.");
-            return 2.66f;
+            return 2.66f / FlapClipBeats;
         }
     }
 }

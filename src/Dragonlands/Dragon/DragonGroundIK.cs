@@ -218,10 +218,10 @@ namespace Dragonlands.Dragon
                     else
                     {
                         // Height is the probe's offset-lowered position along the frame's up axis,
-                        // measured from the frame origin rather than from the ground hit. For
-                        // example, height 0.25 with downMax 0.5 gives weight 0.5.
+                        // measured from the frame origin rather than from the ground hit, in world
+                        // units like downMax. For example, height 0.25 with downMax 0.5 gives weight 0.5.
                         float heightAboveGround = frame.InverseTransformPoint(
-                            probeOrigin - frame.up * offset).y;
+                            probeOrigin - frame.up * offset).y * Mathf.Abs(frame.lossyScale.y);
                         targetWeight = 1f - Mathf.Clamp01(heightAboveGround / downMax);
                     }
                     if (stepUp && probeOrigin.y < stepHit.point.y) targetWeight = 1f;

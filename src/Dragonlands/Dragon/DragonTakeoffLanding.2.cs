@@ -251,8 +251,8 @@ namespace Dragonlands.Dragon
 
         internal bool TouchdownOnWater()
         {
-            float surface = _probe.GetLandingSurface(out bool dry);
-            if (dry && _transform.position.y <= surface + TouchdownAltitude)
+            float surface = _probe.GetLandingSurface(out bool water);
+            if (water && _transform.position.y <= surface + TouchdownAltitude)
             {
                 FinishLanding();
                 return true;

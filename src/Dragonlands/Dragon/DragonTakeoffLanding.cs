@@ -171,7 +171,7 @@ internal sealed class DragonTakeoffLanding
     internal void OnTakeOff()
     {
         _character.m_zanim.SetTrigger("fly_takeoff");
-        RollRoar(s_roarLandHash);
+        RollRoar(s_roarTakeoffHash);
         CancelLanding();
 
         // Wild dragons get 0, so they are never control-locked.
@@ -377,7 +377,7 @@ internal sealed class DragonTakeoffLanding
                 Phase = LandingPhase.Flare;
                 _flareTime = 0f;
                 _character.m_zanim.SetTrigger("fly_land");
-                RollRoar(s_roarTakeoffHash);
+                RollRoar(s_roarLandHash);
             }
         }
 

@@ -76,6 +76,9 @@ namespace SeldaTra.UI
 
             var slidingArea = CreateChild("Sliding Area", bar);
             Stretch(slidingArea);
+            // Inset by half the handle's extra size, so the handle spans the track exactly.
+            slidingArea.offsetMin = Vector2.one * (options.HandleSize / 4f);
+            slidingArea.offsetMax = -slidingArea.offsetMin;
 
             var handle = CreateChild("Handle", slidingArea, typeof(Image));
             handle.sizeDelta = new Vector2(options.HandleSize / 2f, options.HandleSize / 2f);
