@@ -394,9 +394,9 @@ internal sealed class DragonRiderAttack
         if (DragonAttackTypes.GroundOnly(attack) && _character.IsFlying()) return;
         ItemDrop.ItemData weapon = FindItem(humanoid, attack);
         if (weapon == null) return;
-        Attack lookup = weapon.m_shared.m_attack;
-        bool fire = DragonAttackTypes.IsFire(lookup);
-        bool continuous = lookup.m_loopingAttack;
+        Attack weaponAttack = weapon.m_shared.m_attack;
+        bool fire = DragonAttackTypes.IsFire(weaponAttack);
+        bool continuous = weaponAttack.m_loopingAttack;
         if (fire && !DragonMountStamina.CanAffordFire(_sadle, continuous)) return;
         if (humanoid.GetCurrentWeapon() != weapon) humanoid.EquipItem(weapon, triggerEquipEffects: false);
         if (!humanoid.StartAttack(null, secondaryAttack: false)) return;
