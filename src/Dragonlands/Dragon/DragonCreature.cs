@@ -339,9 +339,9 @@ namespace Dragonlands.Dragon
             if (!s_placeholdersResolved)
             {
                 int missing = 0;
-                foreach (GameObject resolved in s_withPlaceholders)
+                foreach (GameObject prefab in s_withPlaceholders)
                 {
-                    missing += MockReferences.Resolve(resolved);
+                    missing += MockReferences.Resolve(prefab);
                 }
                 // Resolve returns the number of references it could not resolve. While any remain,
                 // the whole list is walked again on the next ObjectDbReady.
