@@ -14,7 +14,7 @@ internal static class DragonStaggerPatch
 {
     private static bool Prefix(Character __instance, ref Vector3 forceDirection)
     {
-        if (!Dragon.DragonRideControl.TryGet(__instance, out Dragon.DragonRideControl c))
+        if (!Dragon.DragonRideControl.TryGet(__instance, out _))
             return true;
         if (__instance.IsFlying() || __instance.IsSwimming())
             return false;
