@@ -577,7 +577,7 @@ namespace Dragonlands.Patches
             float wind = EnvMan.instance == null ? 0f : -Utils.YawFromDirection(ride.InverseTransformDirection(EnvMan.instance.GetWindDir()));
             __instance.m_shipWindIndicatorRoot.localRotation = Quaternion.Euler(0f, 0f, arrow);
             __instance.m_shipWindIconRoot.localRotation = Quaternion.Euler(0f, 0f, wind);
-            float windTurn = 1f;
+            float windAngleFactor = 1f;
             if (EnvMan.instance != null)
             {
                 // biting is 1 for wind blowing straight at the creature's front and -1 for wind
@@ -585,10 +585,10 @@ namespace Dragonlands.Patches
                 float biting = Vector3.Dot(EnvMan.instance.GetWindDir(), -ride.forward);
                 // Example: a crosswind (biting 0) gives Lerp(0.7, 1, 1) = 1, a pure white icon; a
                 // tailwind (biting -1) gives 0.7. As biting rises through 0.75–0.8 toward a
-                // headwind, the second factor fades windTurn toward 0, the plain wind icon colour.
-                windTurn = Mathf.Lerp(0.7f, 1f, 1f - Utils.Abs(biting)) * (1f - Utils.LerpStep(0.75f, 0.8f, biting));
+                // headwind, the second factor fades windAngleFactor toward 0, the plain wind icon colour.
+                windAngleFactor = Mathf.Lerp(0.7f, 1f, 1f - Utils.Abs(biting)) * (1f - Utils.LerpStep(0.75f, 0.8f, biting));
             }
-            __instance.m_shipWindIcon.color = Color.Lerp(Hud.s_shipWindIconColor, Color.white, windTurn);
+            __instance.m_shipWindIcon.color = Color.Lerp(Hud.s_shipWindIconColor, Color.white, windAngleFactor);
             return false;
         }
 
