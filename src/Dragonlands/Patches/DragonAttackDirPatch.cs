@@ -948,7 +948,7 @@ namespace Dragonlands.Patches
             foreach (SpawnSystemList list in __instance.m_spawnLists)
                 foreach (SpawnSystem.SpawnData spawn in list.m_spawners)
                     if (spawn.m_prefab == Dragon.DragonCreature.Prefab)
-                        spawn.m_spawnDistance = 30f;
+                        spawn.m_spawnDistance = Dragon.DragonCreature.SpawnDistance;
         }
     }
 }
