@@ -33,12 +33,12 @@ internal class DragonVisualSmoothing : MonoBehaviour
     {
         if (_parent == null)
             return;
-        Quaternion hull = _parent.rotation;
+        Quaternion parentRotation = _parent.rotation;
 
         float fixedDt = Time.fixedDeltaTime;
         if (!_hasState)
         {
-            _cur = _prev = hull;
+            _cur = _prev = parentRotation;
             _curFixedTime = Time.fixedTime;
             _hasState = true;
         }
@@ -47,19 +47,19 @@ internal class DragonVisualSmoothing : MonoBehaviour
             // When several fixed steps passed since the last frame, _prev is estimated one step
             // before the newest: for 3 steps it lies 2/3 of the way from the old rotation to the
             // new one.
-            int hulls = Mathf.Max(1, Mathf.RoundToInt((Time.fixedTime - _curFixedTime) / fixedDt));
-            _prev = hulls == 1 ? _cur : Quaternion.Slerp(_cur, hull, (hulls - 1f) / hulls);
-            _cur = hull;
+            int steps = Mathf.Max(1, Mathf.RoundToInt((Time.fixedTime - _curFixedTime) / fixedDt));
+            _prev = steps == 1 ? _cur : Quaternion.Slerp(_cur, parentRotation, (steps - 1f) / steps);
+            _cur = parentRotation;
             _curFixedTime = Time.fixedTime;
         }
-        else if (Quaternion.Angle(hull, _cur) > 0.01f)
-            _cur = _prev = hull; // the parent turned outside a fixed step: snap to it
+        else if (Quaternion.Angle(parentRotation, _cur) > 0.01f)
+            _cur = _prev = parentRotation; // the parent turned outside a fixed step: snap to it
 
         // Fraction of the current fixed step that has elapsed: 0.01 s into a 0.02 s step gives
         // 0.5.
         float f = fixedDt > 0f ? Mathf.Clamp01((Time.time - _curFixedTime) / fixedDt) : 1f;
         Quaternion visual = Quaternion.Slerp(_prev, _cur, f);
         // Since world = parent × local, this yields a world rotation of visual × rest.
-        transform.localRotation = Quaternion.Inverse(hull) * visual * _restLocal;
+        transform.localRotation = Quaternion.Inverse(parentRotation) * visual * _restLocal;
     }
 }
