@@ -479,7 +479,7 @@ internal sealed class DragonTakeoffLanding
     {
         FindTouchdownClip();
         // The Land speed is floored at 0.1 here.
-        return _touchdownClipTime / Mathf.Max(TiltLevelDoneAngle, _landStateSpeed);
+        return _touchdownClipTime / Mathf.Max(0.1f, _landStateSpeed);
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ internal sealed class DragonTakeoffLanding
         AnimatorStateInfo state = _animator.GetCurrentAnimatorStateInfo(0);
         if (state.shortNameHash == s_landStateHash && _landingClipLength > 0f)
         {
-            _landStateSpeed = Mathf.Max(TiltLevelDoneAngle, Mathf.Abs(state.speed * state.speedMultiplier));
+            _landStateSpeed = Mathf.Max(0.1f, Mathf.Abs(state.speed * state.speedMultiplier));
             float clipTime = state.normalizedTime * _landingClipLength;
             return Mathf.Max(0f, (_touchdownClipTime - clipTime) / _landStateSpeed);
         }
