@@ -165,10 +165,10 @@ internal sealed class DragonWildFlight(Transform transform, Character character,
         // flag reset.
         if (_airBreath == AirBreath.None)
         {
-            if (!AirBreathReady(out Character ready))
+            if (!AirBreathReady(out Character newTarget))
                 return false;
             _airBreath = AirBreath.Approach;
-            _airBreathTarget = ready;
+            _airBreathTarget = newTarget;
             _airBreathTimer = 0f;
             _airBreathOutbound = false;
         }
@@ -232,17 +232,17 @@ internal sealed class DragonWildFlight(Transform transform, Character character,
 
         float ground = transform.position.y - probe.GetAltitude();
         // The target height is at least 6 over the ground below and 10 over the target.
-        float targetHigh = ground + AirBreathClearance;
+        float targetHeight = ground + AirBreathClearance;
         if (target != null)
-            targetHigh = Mathf.Max(targetHigh, target.transform.position.y + CombatFlyAltitudeMin);
+            targetHeight = Mathf.Max(targetHeight, target.transform.position.y + CombatFlyAltitudeMin);
 
         // 15 × tan 30° ≈ 8.66, so the steer vector never pitches beyond 30°: 20 below the target
         // height gives (15, 8.66) normalized.
         float maxRise = AirBreathLookAhead * Mathf.Tan(AirBreathMaxPitch * Mathf.Deg2Rad);
-        float verticalBias = Mathf.Clamp(targetHigh - transform.position.y, -maxRise, maxRise);
+        float verticalBias = Mathf.Clamp(targetHeight - transform.position.y, -maxRise, maxRise);
         _airBreathSteer = (bearing * AirBreathLookAhead + Vector3.up * verticalBias).normalized;
 
-        float heightError = targetHigh - transform.position.y;
+        float heightError = targetHeight - transform.position.y;
         // Flaps only when approaching, starting more than 2 below the target height and stopping
         // within 0.5 of it.
         _airBreathFlapping =
