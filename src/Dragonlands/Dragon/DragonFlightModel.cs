@@ -960,11 +960,10 @@ internal sealed class DragonFlightModel
 
     private void UpdateFlapShake(float lift, bool active, bool localRider)
     {
-        float shake = FlapCameraShake;
         // Shakes only on the step lift rises through 0.4, for the local rider, scaled by lift over
         // 1.5.
-        if (active && shake > 0f && lift >= FlapShakeThreshold && _prevLift < FlapShakeThreshold && localRider && GameCamera.instance != null)
-            GameCamera.instance.AddShake(_transform.position, 50f, shake * Mathf.Clamp01(lift / 1.5f), false);
+        if (active && FlapCameraShake > 0f && lift >= FlapShakeThreshold && _prevLift < FlapShakeThreshold && localRider && GameCamera.instance != null)
+            GameCamera.instance.AddShake(_transform.position, 50f, FlapCameraShake * Mathf.Clamp01(lift / 1.5f), false);
         // Updated every call, active or not, so a beat that began while inactive does not shake
         // late.
         _prevLift = lift;
@@ -972,18 +971,15 @@ internal sealed class DragonFlightModel
 
     private static float GroundEffect(float altitude)
     {
-        float height = GroundEffectHeight;
-        if (height <= 0f || altitude >= height) return 0f;
+        if (GroundEffectHeight <= 0f || altitude >= GroundEffectHeight) return 0f;
         // Full effect at the ground, fading linearly to zero at 6 up.
-        return 1f - Mathf.Clamp01(altitude / height);
+        return 1f - Mathf.Clamp01(altitude / GroundEffectHeight);
     }
 
     /// <summary>Updraft where the wind blows up a slope below, fading out with height.</summary>
     private float RidgeUpdraft(float altitude)
     {
-        float strength = RidgeLift;
-        float height = RidgeHeight;
-        if (strength <= 0f || height <= 0f || altitude >= height || EnvMan.instance == null) return 0f;
+        if (RidgeLift <= 0f || RidgeHeight <= 0f || altitude >= RidgeHeight || EnvMan.instance == null) return 0f;
 
         Vector3 normal = _probe.GroundNormal;
         // The horizontal part of the ground normal points downhill, and its length grows with
@@ -999,7 +995,7 @@ internal sealed class DragonFlightModel
         float facing = Mathf.Clamp01(Vector3.Dot(slope / steepness, -wind / windSpeed));
         // Steepness counts fully from a horizontal normal length of 0.5. Wind 5 into such a slope
         // at 10 up gives 1.5 × 5 × 0.75 ≈ 5.6.
-        return strength * windSpeed * facing * Mathf.Clamp01(steepness * 2f) * (1f - altitude / height);
+        return RidgeLift * windSpeed * facing * Mathf.Clamp01(steepness * 2f) * (1f - altitude / RidgeHeight);
     }
 
     private void SetFlapping(bool flapping) => _character.m_zanim.SetBool(s_flappingHash, flapping);
