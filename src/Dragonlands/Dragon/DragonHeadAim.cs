@@ -315,12 +315,12 @@ internal class DragonHeadAim : MonoBehaviour
         if (fromPivot.sqrMagnitude < 0.0001f)
             return fromPivot;
 
-        Vector3 mouth = fromPivot.normalized;
-        float fromMouthYaw = Mathf.Atan2(mouth.x, mouth.z) * Mathf.Rad2Deg;
-        float fromMouthPitch = Mathf.Atan2(mouth.y,
-                new Vector2(mouth.x, mouth.z).magnitude) * Mathf.Rad2Deg;
+        Vector3 direction = fromPivot.normalized;
+        float yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
+        float pitch = Mathf.Atan2(direction.y,
+                new Vector2(direction.x, direction.z).magnitude) * Mathf.Rad2Deg;
         // Pitch is negated because a positive x rotation in Unity tips forward downward.
-        Vector3 correction = fromPivot - Quaternion.Euler(-fromMouthPitch, fromMouthYaw, 0f) * mouthRest;
+        Vector3 correction = fromPivot - Quaternion.Euler(-pitch, yaw, 0f) * mouthRest;
         // A correction pointing away from the target means the target lies between pivot and
         // mouth, so the plain direction is used.
         if (Vector3.Dot(correction, fromPivot) <= 0f)
@@ -330,7 +330,7 @@ internal class DragonHeadAim : MonoBehaviour
         // with a smooth blend between.
         float correctionBlend = Mathf.SmoothStep(0f, 1f,
                 Mathf.InverseLerp(MouthCorrectionMin, MouthCorrectionFull, correction.magnitude));
-        return Vector3.Lerp(mouth, correction.normalized, correctionBlend);
+        return Vector3.Lerp(direction, correction.normalized, correctionBlend);
     }
 
     private void LateUpdate()
@@ -350,10 +350,10 @@ internal class DragonHeadAim : MonoBehaviour
 
         float dt = Time.deltaTime;
 
-        bool goldFlying = _animator != null && _animator.GetBool(s_flyingHash);
+        bool flying = _animator != null && _animator.GetBool(s_flyingHash);
         // A step of dt/0.5 makes the full switch take half a second.
         _flyingLimit = Mathf.MoveTowards(_flyingLimit,
-                goldFlying || SteepDown ? 1f : 0f, dt / FlyingLimitBlendTime);
+                flying || SteepDown ? 1f : 0f, dt / FlyingLimitBlendTime);
 
         _blend = Mathf.MoveTowards(_blend, AimActive ? 1f : 0f, blendRate * dt);
         _lookBlend = Mathf.MoveTowards(_lookBlend, LookActive ? 1f : 0f, blendRate * dt);
@@ -365,11 +365,11 @@ internal class DragonHeadAim : MonoBehaviour
         // after each trial.
         CaptureBasePose();
 
-        bool aimBlend = blend > 0.001f;
+        bool aimPose = blend > 0.001f;
         bool lookPose = lookBlend > 0.001f;
 
         // Once aim has fully faded out, yaw unwrapping restarts and the history is cleared.
-        if (!aimBlend)
+        if (!aimPose)
         {
             _hasUnwrappedYaw = false;
             _axisCount = 0;
@@ -382,7 +382,7 @@ internal class DragonHeadAim : MonoBehaviour
             _lookYawVel = 0f;
         }
 
-        if (!aimBlend && !lookPose)
+        if (!aimPose && !lookPose)
             return;
 
         // Rebuilds the root rotation from the stored offset; all yaw and pitch below are measured
@@ -392,7 +392,7 @@ internal class DragonHeadAim : MonoBehaviour
         Vector3 pivot = transform.TransformPoint(_pivotLocal);
 
         Vector3 aim = Vector3.zero;
-        if (aimBlend)
+        if (aimPose)
         {
             Vector3 fromPivot = SolveFromMouth(body, bodyInverse, pivot);
             if (fromPivot.sqrMagnitude > 0.0001f && dt > 0f)
@@ -435,7 +435,7 @@ internal class DragonHeadAim : MonoBehaviour
 
         // Aim is posed after look and starts from the look-bent chain, so at full aim blend it
         // sets the head direction on its own.
-        if (aimBlend)
+        if (aimPose)
         {
             PoseChain(body, aim, blend);
             // Read after posing so the origin matches the bent chain.
@@ -497,9 +497,9 @@ internal class DragonHeadAim : MonoBehaviour
             // along the target direction, weighted over distances from 2 to 6.
             if (Vector3.Dot(offset, target) > 0f)
             {
-                float angular = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(MouthCorrectionMin,
+                float correctionBlend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(MouthCorrectionMin,
                         MouthCorrectionFull, distance));
-                desired = Vector3.Slerp(target.normalized, offset / distance, angular);
+                desired = Vector3.Slerp(target.normalized, offset / distance, correctionBlend);
             }
 
             float radius = (mouth - pivot).magnitude;
@@ -573,12 +573,12 @@ internal class DragonHeadAim : MonoBehaviour
             bone.rotation = delta * bone.rotation;
         }
 
-        Transform firstChain = chainBones[chainBones.Length - 1];
-        if (firstChain != null)
+        Transform lastBone = chainBones[chainBones.Length - 1];
+        if (lastBone != null)
         {
             // refDir was read before the loop, so the slerp starts from the unbent direction.
             Vector3 head = Vector3.Slerp(refDir, targetDir, weight);
-            firstChain.rotation = Quaternion.FromToRotation(aimAxis.forward, head) * firstChain.rotation;
+            lastBone.rotation = Quaternion.FromToRotation(aimAxis.forward, head) * lastBone.rotation;
         }
     }
 
