@@ -37,9 +37,9 @@ internal sealed class DragonHeadClearance
         forward.Normalize();
 
         // Only forward speed counts; moving backward gives 0.
-        float vMax = Mathf.Max(0f, Vector3.Dot(_character.GetVelocity(), forward));
+        float forwardSpeed = Mathf.Max(0f, Vector3.Dot(_character.GetVelocity(), forward));
 
-        if (_braking && vMax > StoppedSpeed)
+        if (_braking && forwardSpeed > StoppedSpeed)
             return true;
 
         Transform ht = _head.transform;
@@ -49,18 +49,18 @@ internal sealed class DragonHeadClearance
         // scaled by lossyScale.x.
         float capsuleBody = Mathf.Max(0f, _head.height * 0.5f * lossyScaleX - capsuleRadius);
         Vector3 capDir = _head.direction == 0 ? ht.right : _head.direction == 1 ? ht.up : ht.forward;
-        Vector3 worldBias = ht.TransformPoint(_head.center);
+        Vector3 headCenter = ht.TransformPoint(_head.center);
 
-        Vector3 capPos = _transform.position;
-        capPos.y = worldBias.y;
+        Vector3 castOrigin = _transform.position;
+        castOrigin.y = headCenter.y;
         // Head reach ahead of the body: the center's offset along forward plus the part of the
         // cylinder that points forward.
-        float margin = Vector3.Dot(worldBias - capPos, forward) + Mathf.Abs(Vector3.Dot(capDir, forward)) * capsuleBody;
+        float headReach = Vector3.Dot(headCenter - castOrigin, forward) + Mathf.Abs(Vector3.Dot(capDir, forward)) * capsuleBody;
 
-        float threshold = margin + Margin + BrakingDistance(vMax);
+        float castDistance = headReach + Margin + BrakingDistance(forwardSpeed);
 
-        _braking = threshold > 0f && Physics.SphereCast(capPos, capsuleRadius, forward,
-                out _, threshold, s_obstacleMask, QueryTriggerInteraction.Ignore);
+        _braking = castDistance > 0f && Physics.SphereCast(castOrigin, capsuleRadius, forward,
+                out _, castDistance, s_obstacleMask, QueryTriggerInteraction.Ignore);
         return _braking;
     }
 
