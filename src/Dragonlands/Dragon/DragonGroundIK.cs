@@ -178,7 +178,7 @@ namespace Dragonlands.Dragon
             bool liftedState = _animator.GetBool(_flyingHash) || _animator.GetBool(s_inWaterHash);
             Transform frame = characterRoot != null ? characterRoot : transform;
             // Authored lengths scale with the character's vertical scale.
-            float ySign = transform.lossyScale.y;
+            float scaleY = transform.lossyScale.y;
 
             for (int i = 0; i < _limbCount; i++)
             {
@@ -192,16 +192,16 @@ namespace Dragonlands.Dragon
                 Vector3 probeOrigin = probe != null ? probe.position : tip.position;
                 // The per-limb values scale with the vertical scale. For example, a scale of 2 and
                 // footDownMax 0.5 gives 1.0.
-                float downMax   = limbFootDownMax[i]   * ySign;
-                float offset    = limbFootOffset[i]    * ySign;
-                float stepH     = limbStepHeight[i]    * ySign;
-                float stabilize = limbStabilizeDistance[i] * ySign;
+                float downMax   = limbFootDownMax[i]   * scaleY;
+                float offset    = limbFootOffset[i]    * scaleY;
+                float stepH     = limbStepHeight[i]    * scaleY;
+                float stabilize = limbStabilizeDistance[i] * scaleY;
 
                 // Ground under the limb: a short sphere cast down from above the probe.
                 RaycastHit stepHit = default;
                 // The cast starts stepH above the probe and travels 4*stepH, so it reaches 3*stepH
                 // below it. With stepH 0.5 it covers +0.5 to -1.5. The 0.15 radius is not scaled.
-                bool stepUp = !liftedState &&
+                bool hasGround = !liftedState &&
                     Physics.SphereCast(probeOrigin + Vector3.up * stepH, 0.15f, Vector3.down,
                         out stepHit, stepH * 4f, groundMask);
 
@@ -220,11 +220,11 @@ namespace Dragonlands.Dragon
                         // Height is the probe's offset-lowered position along the frame's up axis,
                         // measured from the frame origin rather than from the ground hit, in world
                         // units like downMax. For example, height 0.25 with downMax 0.5 gives weight 0.5.
-                        float heightAboveGround = frame.InverseTransformPoint(
+                        float probeHeight = frame.InverseTransformPoint(
                             probeOrigin - frame.up * offset).y * Mathf.Abs(frame.lossyScale.y);
-                        targetWeight = 1f - Mathf.Clamp01(heightAboveGround / downMax);
+                        targetWeight = 1f - Mathf.Clamp01(probeHeight / downMax);
                     }
-                    if (stepUp && probeOrigin.y < stepHit.point.y) targetWeight = 1f;
+                    if (hasGround && probeOrigin.y < stepHit.point.y) targetWeight = 1f;
                 }
 
                 // For example, speed 10 at dt 0.016 moves the weight 0.16 per frame, so a full
@@ -241,7 +241,7 @@ namespace Dragonlands.Dragon
 
                 // A missed cast leaves the pose untouched this frame and fades the weight on top
                 // of the step above.
-                if (!stepUp)
+                if (!hasGround)
                 {
                     _ikWeight[i] = Mathf.MoveTowards(_ikWeight[i], 0f, weightLoseSpeed * dt);
                     _planted[i] = false;
@@ -302,20 +302,19 @@ namespace Dragonlands.Dragon
 
                     Vector3 ik;
                     {
-                        Vector3 footTargetPrev = footTarget;
                         // Keep the tip's offset from the probe point.
-                        ik = footTargetPrev + (tip.position - probeOrigin);
+                        ik = footTarget + (tip.position - probeOrigin);
                         // Bend plane normal from the current upper and lower bone directions.
                         Vector3 upperPos = upper.position;
                         Vector3 lowerPos = lower.position;
                         Vector3 tipPos = tip.position;
                         // The cross product's length is upperLen*lowerLen*sin(bend), so
-                        // computedLen is the sine of the knee bend. 0.05 is about 2.9 degrees.
+                        // bendSine is the sine of the knee bend. 0.05 is about 2.9 degrees.
                         Vector3 axis = Vector3.Cross(lowerPos - upperPos, tipPos - lowerPos);
                         float upperLen = Vector3.Distance(upperPos, lowerPos);
                         float lowerLen = Vector3.Distance(lowerPos, tipPos);
-                        float computedLen = axis.magnitude / Mathf.Max(upperLen * lowerLen, 1e-6f);
-                        if (computedLen > 0.05f)
+                        float bendSine = axis.magnitude / Mathf.Max(upperLen * lowerLen, 1e-6f);
+                        if (bendSine > 0.05f)
                         {
                             // Only a clearly bent limb updates the cached axis; a nearly
                             // straight one keeps the last direction.
@@ -328,17 +327,17 @@ namespace Dragonlands.Dragon
                                     1f - Mathf.Exp(-axisSmoothRate * dt)).normalized;
                         }
                         // World up serves as the hinge until some bend has been seen.
-                        Vector3 cross = _cachedAxis[i] == Vector3.zero ? Vector3.up : _cachedAxis[i];
+                        Vector3 hinge = _cachedAxis[i] == Vector3.zero ? Vector3.up : _cachedAxis[i];
 
-                        SolveTwoBone(upper, lower, tip, ik, _ikWeight[i], maxReachFraction, cross);
+                        SolveTwoBone(upper, lower, tip, ik, _ikWeight[i], maxReachFraction, hinge);
                     }
 
                     // The tilt from the frame's up axis to the surface normal is applied at half
                     // the weight. At full weight the foot turns halfway onto the slope.
                     Quaternion tilt = Quaternion.FromToRotation(frame.up, surfaceNormal);
-                    Transform solved = probe != null ? probe : tip;
+                    Transform foot = probe != null ? probe : tip;
                     // This runs after the solve, so it composes with the solved rotation.
-                    solved.rotation = Quaternion.Slerp(Quaternion.identity, tilt, _ikWeight[i] * 0.5f) * solved.rotation;
+                    foot.rotation = Quaternion.Slerp(Quaternion.identity, tilt, _ikWeight[i] * 0.5f) * foot.rotation;
                 }
             }
         }
@@ -388,10 +387,10 @@ namespace Dragonlands.Dragon
 
             // Both results are knee angles, opposite the root-to-tip side. Their difference is the
             // flex applied about the hinge axis.
-            float upperAngle = TriangleAngle(currentReach, upperLen, lowerLen);
+            float currentAngle = TriangleAngle(currentReach, upperLen, lowerLen);
             float targetAngle = TriangleAngle(targetDist, upperLen, lowerLen);
 
-            lower.rotation = Quaternion.AngleAxis((upperAngle - targetAngle) * Mathf.Rad2Deg, axis) * lower.rotation;
+            lower.rotation = Quaternion.AngleAxis((currentAngle - targetAngle) * Mathf.Rad2Deg, axis) * lower.rotation;
 
             // aim from the tip's own position AFTER the flex above (the tip rides
             // through the lower bone's rotation), not the pre-flex snapshot.
@@ -401,11 +400,11 @@ namespace Dragonlands.Dragon
         }
 
         /// <summary>Interior angle opposite aLen, via the law of cosines.</summary>
-        private static float TriangleAngle(float aLen, float aLen1, float aLen2)
+        private static float TriangleAngle(float aLen, float bLen, float cLen)
         {
             // The current reach is not clamped, so float error or an out-of-range reach can push
             // the cosine past +-1. The clamp keeps Acos from returning NaN.
-            float cos = (aLen1 * aLen1 + aLen2 * aLen2 - aLen * aLen) / (aLen1 * aLen2) / 2f;
+            float cos = (bLen * bLen + cLen * cLen - aLen * aLen) / (bLen * cLen) / 2f;
             cos = Mathf.Clamp(cos, -1f, 1f);
             return Mathf.Acos(cos);
         }
