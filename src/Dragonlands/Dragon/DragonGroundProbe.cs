@@ -67,9 +67,8 @@ namespace Dragonlands.Dragon
         {
             water = false;
             float ground = SampleGroundMedian(point, out normal);
-            Character c = _character;
             // Without swimming or a zone system, only the ground counts and water stays false.
-            if (c == null || !c.m_canSwim || ZoneSystem.instance == null)
+            if (_character == null || !_character.m_canSwim || ZoneSystem.instance == null)
                 return ground;
 
             // Registered liquid level for this column, falling back to the zone-wide level.
@@ -79,7 +78,7 @@ namespace Dragonlands.Dragon
             if (liquid > -1000f)
                 level = liquid;
             // For example, a level of 30 with swimDepth 2 gives a surface of 28.
-            float waterSurface = level - c.m_swimDepth;
+            float waterSurface = level - _character.m_swimDepth;
             if (waterSurface <= ground)
                 return ground;
 
@@ -95,7 +94,6 @@ namespace Dragonlands.Dragon
         private float SampleGroundMedian(Vector3 point, out Vector3 normal)
         {
             normal = Vector3.up;
-            float r = GroundProbeRadius;
             Vector3 fwd = _transform.forward;
             fwd.y = 0f;
             fwd = fwd.sqrMagnitude > 0.0001f ? fwd.normalized : Vector3.forward;
@@ -109,10 +107,10 @@ namespace Dragonlands.Dragon
             for (int k = 0; k < 5; k++)
             {
                 Vector3 offset = k == 0 ? Vector3.zero
-                    : k == 1 ? fwd * r
-                    : k == 2 ? -fwd * r
-                    : k == 3 ? right * r
-                    : -right * r;
+                    : k == 1 ? fwd * GroundProbeRadius
+                    : k == 2 ? -fwd * GroundProbeRadius
+                    : k == 3 ? right * GroundProbeRadius
+                    : -right * GroundProbeRadius;
                 Vector3 origin = new Vector3(point.x + offset.x, raisedY, point.z + offset.z);
                 if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 500f,
                     BaseAI.m_solidRayMask, QueryTriggerInteraction.Ignore))
