@@ -70,12 +70,12 @@ internal class DragonReinsLine : MonoBehaviour
         comp._line.material = comp._material;
 
         // one leg per side plus one per guide, the hand-hand leg, and the shared start point
-        var legs = 1 + (comp._guideL != null ? 1 : 0) + (comp._guide2L != null ? 1 : 0);
+        var legsL = 1 + (comp._guideL != null ? 1 : 0) + (comp._guide2L != null ? 1 : 0);
         var legsR = 1 + (comp._guideR != null ? 1 : 0) + (comp._guide2R != null ? 1 : 0);
         // Each leg takes 10 points, and the single leading point comes from the first
         // includeStart. For example, two guides per side gives 10 × (3 + 1 + 3) + 1 = 71 points,
         // and no guides gives 31.
-        comp._points = new Vector3[PointsPerSegment * (legs + 1 + legsR) + 1];
+        comp._points = new Vector3[PointsPerSegment * (legsL + 1 + legsR) + 1];
         comp._line.positionCount = comp._points.Length;
     }
 
