@@ -49,9 +49,9 @@ internal static class MockReferences
         foreach (var behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
             if (behaviour != null) ReferenceWalker.Replace(behaviour, typeof(UnityEngine.Object), Replace);
 
-        foreach (var renderer_ in root.GetComponentsInChildren<Renderer>(true))
+        foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
         {
-            var materials = renderer_.sharedMaterials;
+            var materials = renderer.sharedMaterials;
             bool changed = false;
             for (int i = 0; i < materials.Length; i++)
             {
@@ -60,11 +60,11 @@ internal static class MockReferences
                 // so it is written once and only on change.
                 if (replaced != materials[i]) { materials[i] = replaced; changed = true; }
             }
-            if (changed) renderer_.sharedMaterials = materials;
+            if (changed) renderer.sharedMaterials = materials;
         }
 
         // These slots are not MonoBehaviour fields, so the walk above never reaches them.
-        foreach (var mesh in root.GetComponentsInChildren<MeshFilter>(true)) mesh.sharedMesh = (Mesh)Replace(mesh.sharedMesh);
+        foreach (var filter in root.GetComponentsInChildren<MeshFilter>(true)) filter.sharedMesh = (Mesh)Replace(filter.sharedMesh);
         foreach (var collider in root.GetComponentsInChildren<MeshCollider>(true)) collider.sharedMesh = (Mesh)Replace(collider.sharedMesh);
         foreach (var particles in root.GetComponentsInChildren<ParticleSystemRenderer>(true)) particles.mesh = (Mesh)Replace(particles.mesh);
         foreach (var sound in root.GetComponentsInChildren<AudioSource>(true)) sound.clip = (AudioClip)Replace(sound.clip);
