@@ -314,7 +314,7 @@ namespace SeldaTra.UI
                 typeof(Button),
                 typeof(UiContextMenuRow));
             // Layer 5 is Unity's built-in UI layer.
-            go.layer = 5;
+            go.layer = UiRoot.UiLayer;
             go.transform.SetParent(_panel, false);
 
             RectTransform rect = (RectTransform)go.transform;
@@ -378,7 +378,7 @@ namespace SeldaTra.UI
                 "UiContextMenu",
                 typeof(RectTransform),
                 typeof(Image));
-            catcher.layer = 5;
+            catcher.layer = UiRoot.UiLayer;
             catcher.transform.SetParent(front, false);
             catcher.SetActive(false);
 
@@ -391,7 +391,7 @@ namespace SeldaTra.UI
             catcher.AddComponent<UiContextMenuCatcher>();
 
             GameObject panel = new GameObject("Panel", typeof(RectTransform), typeof(Image));
-            panel.layer = 5;
+            panel.layer = UiRoot.UiLayer;
             panel.transform.SetParent(catcher.transform, false);
 
             _panel = (RectTransform)panel.transform;
