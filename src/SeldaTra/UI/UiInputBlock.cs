@@ -167,11 +167,11 @@ namespace SeldaTra.UI
         /// <summary>Besitzer können sich überlappen. Liefert <c>true</c>, wenn dieser Besitzer als Erster sperrt.</summary>
         public bool Add(object owner)
         {
-            var wasOpen = IsBlocked;
+            var wasBlocked = IsBlocked;
             _owners.Add(owner);
             // Also false while a release-frame hold is active, since the block already counted as
             // on.
-            return !wasOpen && IsBlocked;
+            return !wasBlocked && IsBlocked;
         }
 
         /// <summary>Liefert <c>true</c>, wenn dieser Besitzer die Sperre gehalten hat UND sie damit fällt.</summary>
@@ -186,11 +186,11 @@ namespace SeldaTra.UI
         /// <summary>Liefert <c>true</c>, wenn die Sperre vorher bestand.</summary>
         public bool Clear()
         {
-            var wasOpen = IsBlocked;
+            var wasBlocked = IsBlocked;
             _owners.Clear();
             // -1 ends any release-frame hold immediately.
             if (_releasedFrame != null) _releasedFrame[0] = -1;
-            return wasOpen;
+            return wasBlocked;
         }
     }
 }
